@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Odyssey.WPF.Teacher.Views.Teacher.Students.Tabs
+{
+    public partial class StudentResultsTabView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; behaviour comes from bindings.
+        /// </summary>
+        public StudentResultsTabView()
+        {
+            InitializeComponent();
+        }
+    }
+}
