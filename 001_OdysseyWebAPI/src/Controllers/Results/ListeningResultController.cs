@@ -42,7 +42,7 @@ public class ListeningResultController : ControllerBase
                 return NotFound(new { success = false, message = $"student_id={dto.StudentId} not found" });
             }
 
-            await using var tx = await conn.BeginTransactionAsync();
+            await using var tx = (Microsoft.Data.Sqlite.SqliteTransaction)await conn.BeginTransactionAsync();
 
             try
             {

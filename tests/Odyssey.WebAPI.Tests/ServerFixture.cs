@@ -1,0 +1,68 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Odyssey.WebAPI.Tests;
+
+/// <summary>
+/// One mini server for the whole run, through the real Program. Its databases live under
+/// ApplicationData, which on Linux follows XDG_CONFIG_HOME: a fresh temporary folder per run.
+/// </summary>
+public class ServerFixture : IDisposable
+{
+    public WebApplicationFactory<Program> Factory { get; }
+    private readonly string _dataHome;
+
+    public ServerFixture()
+    {
+        _dataHome = Path.Combine(Path.GetTempPath(), "odyssey-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(_dataHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dataHome);
+        Factory = new WebApplicationFactory<Program>();
+    }
+
+    public HttpClient Anonymous() => Factory.CreateClient();
+
+    /// <summary>Logs the teacher in through the server and returns a client carrying its token.</summary>
+    public async Task<HttpClient> TeacherAsync(string teacherCode = "admin")
+    {
+        var client = Factory.CreateClient();
+        var res = await client.PostAsJsonAsync("/api/teacher/auth/login", new { teacherCode });
+        res.EnsureSuccessStatusCode();
+        var body = await res.Content.ReadFromJsonAsync<JsonElement>();
+        client.DefaultRequestHeaders.Authorization =
+            new AuthenticationHeaderValue("Bearer", body.GetProperty("authToken").GetString());
+        return client;
+    }
+
+    /// <summary>Creates a student through POST /api/students (admin) and returns its id.</summary>
+    public async Task<int> CreateStudentAsync(string studentCode, HttpClient? teacher = null)
+    {
+        teacher ??= await TeacherAsync();
+        var modules = new[] { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
+        var res = await teacher.PostAsJsonAsync("/api/students", new
+        {
+            academyCode = "TEST",
+            studentCode,
+            name = "Student " + studentCode,
+            level = 2,
+            moduleLevels = modules.ToDictionary(m => m, _ => 3),
+            moduleActivations = modules.ToDictionary(m => m, _ => 1),
+            moduleHomeworks = modules.ToDictionary(m => m, _ => 0),
+            modulePaces = modules.ToDictionary(m => m, _ => 2)
+        });
+        Assert.Equal(System.Net.HttpStatusCode.Created, res.StatusCode);
+        var body = await res.Content.ReadFromJsonAsync<JsonElement>();
+        return body.GetProperty("studentId").GetInt32();
+    }
+
+    public void Dispose()
+    {
+        Factory.Dispose();
+        try { Directory.Delete(_dataHome, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("server")]
+public class ServerCollection : ICollectionFixture<ServerFixture> { }
