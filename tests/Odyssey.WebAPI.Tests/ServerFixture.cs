@@ -1,7 +1,11 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dapper;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Odyssey.WebAPI.Services.Database;
 
 namespace Odyssey.WebAPI.Tests;
 
@@ -56,6 +60,17 @@ public class ServerFixture : IDisposable
         var body = await res.Content.ReadFromJsonAsync<JsonElement>();
         return body.GetProperty("studentId").GetInt32();
     }
+
+    /// <summary>Runs SQL straight on the server's data database, for states no endpoint makes.</summary>
+    public async Task ExecuteSqlAsync(string sql, object? param = null)
+    {
+        var db = Factory.Services.GetRequiredService<MiniServerDataDb>();
+        await using var conn = new SqliteConnection(db.ConnectionString);
+        await conn.ExecuteAsync(sql, param);
+    }
+
+    public static async Task<JsonElement> JsonAsync(HttpResponseMessage res)
+        => await res.Content.ReadFromJsonAsync<JsonElement>();
 
     public void Dispose()
     {

@@ -106,7 +106,7 @@ public class ClassController : ControllerBase
             VALUES
                 (@academyCode, @name, @scheduleDays, 0, @createdAt, @sortOrder);
             SELECT last_insert_rowid();
-        """, new { academyCode, name, req.ScheduleDays, createdAt, sortOrder = nextSortOrder }, tx);
+        """, new { academyCode, name, scheduleDays = req.ScheduleDays, createdAt, sortOrder = nextSortOrder }, tx);
 
         await tx.CommitAsync();
 
@@ -156,7 +156,7 @@ public class ClassController : ControllerBase
             UPDATE DATA_CLASS_INFO
             SET name = @name, schedule_days = @scheduleDays
             WHERE class_id = @id;
-        """, new { id, req.Name, req.ScheduleDays }, tx);
+        """, new { id, name = req.Name, scheduleDays = req.ScheduleDays }, tx);
 
         // 이 반에 속한 학생의 DATA_USER_LOC.schedule_days 동기화
         await SyncStudentScheduleDaysAsync(conn, tx, id, req.ScheduleDays);

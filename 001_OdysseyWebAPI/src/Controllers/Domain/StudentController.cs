@@ -858,7 +858,7 @@ public class StudentController : ControllerBase
                 is_homework   = @isHomework,
                 pace          = @pace
             WHERE student_id = @id AND module_name = @moduleName;
-        ", new { id, moduleName = normalizedModule, dto.CurrentLevel, dto.IsStudy, dto.IsHomework, dto.Pace });
+        ", new { id, moduleName = normalizedModule, currentLevel = dto.CurrentLevel, isStudy = dto.IsStudy, isHomework = dto.IsHomework, pace = dto.Pace });
 
         return NoContent();
     }
@@ -998,7 +998,7 @@ public class StudentController : ControllerBase
                     level        = @Level,
                     class_id     = @defaultClassId
                 WHERE student_id = @id;
-            ", new { id, dto.StudentCode, dto.Name, level = repLevel, defaultClassId }, tx);
+            ", new { id, dto.StudentCode, dto.Name, Level = repLevel, defaultClassId }, tx);
 
             // 3) DATA_USER_LOC 9모듈 갱신
             //    각 학습 모듈의 level/is_study/is_homework/pace 를 각각 설정하고,
