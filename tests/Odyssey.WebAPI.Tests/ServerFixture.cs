@@ -2,9 +2,12 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Odyssey.Stubs.CentralAi;
 using Odyssey.WebAPI.Services.Database;
 
 namespace Odyssey.WebAPI.Tests;
@@ -17,13 +20,20 @@ public class ServerFixture : IDisposable
 {
     public WebApplicationFactory<Program> Factory { get; }
     private readonly string _dataHome;
+    private readonly WebApplication _centralAi;
 
     public ServerFixture()
     {
         _dataHome = Path.Combine(Path.GetTempPath(), "odyssey-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(_dataHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dataHome);
-        Factory = new WebApplicationFactory<Program>();
+
+        // The central AI stand-in on a free loopback port; the server's setting points at it.
+        _centralAi = CentralAiStub.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        _centralAi.StartAsync().GetAwaiter().GetResult();
+        var centralAiUrl = _centralAi.Urls.First();
+        Factory = new WebApplicationFactory<Program>()
+            .WithWebHostBuilder(b => b.UseSetting("CentralAi:BaseUrl", centralAiUrl));
     }
 
     public HttpClient Anonymous() => Factory.CreateClient();
@@ -75,6 +85,7 @@ public class ServerFixture : IDisposable
     public void Dispose()
     {
         Factory.Dispose();
+        _centralAi.DisposeAsync().AsTask().GetAwaiter().GetResult();
         try { Directory.Delete(_dataHome, true); } catch (IOException) { }
     }
 }
