@@ -103,9 +103,9 @@ public class NotificationCenterService
             string academyCode = _academyContext.Code;
             var items = await _apiClient.GetPendingAsync(
                 academyCode,
-                recipientType: "teacher",
-                recipientCode: teacherCode,
-                includeRead: false,
+                userType: "teacher",
+                userCode: teacherCode,
+                isRead: false,
                 limit: 50);
 
             // Clear then Add under the lock replaces the list in full; an item pushed in real time

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
-using Odyssey.WPF.Common.Models.Grammar;
 using Odyssey.WPF.Common.Models.Log;
 using Odyssey.WPF.Common.Models.Result;
 using Odyssey.WPF.Teacher.Models.Print;

@@ -5,11 +5,6 @@ using Odyssey.WPF.Common.ViewModels.Base;
 namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Students.Controls;
 
 /// <summary>
-/// Where a dragged student lands relative to this node; None means no insert marker is shown.
-/// </summary>
-public enum DropInsertPosition { None, Before, After }
-
-/// <summary>
 /// 반 노드. 소속 학생 목록(Students)과 필터링된 학생 목록(FilteredStudents)을 가진다.
 /// </summary>
 public class ClassNode : BaseViewModel
