@@ -20,7 +20,7 @@ public class LevelTestTests
         academyCode = "TEST", submissionCode = code, studentName = "Park", grade = "M1",
         studyPeriod = "1y", selfLevel = "mid", startLevel = 3,
         wordFinalLevel = 4, grammarFinalLevel = 3, readingFinalLevel = (int?)null,
-        startedAt = "2026-12-14T10:00:00", completedAt = "2026-12-14T10:30:00",
+        startedAt = "2026-12-14T10:00:00", completedAt = "2026-12-14 10:30:00",
         logs = new object[]
         {
             new { phase = "WORD", level = 3, batchNo = 1, questionId = 11, studentAnswer = "사과", isCorrect = true, timeSpentSec = 4, answeredAt = "2026-12-14T10:01:00" },
@@ -100,13 +100,20 @@ public class LevelTestTests
         var client = _server.Anonymous();
         var id = (await JsonAsync(await client.PostAsJsonAsync("/api/level-test/submit", Submission("LT-REVIEW")))).GetProperty("submission_id").GetInt32();
 
+        // The teacher client reads the final levels as int and the times as DateTime.
         var pending = await JsonAsync(await client.GetAsync("/api/level-test/pending?academyCode=TEST"));
-        Assert.Contains(pending.EnumerateArray(), p => p.GetProperty("submissionId").GetInt32() == id);
+        var item = pending.EnumerateArray().Single(p => p.GetProperty("submissionId").GetInt32() == id);
+        Assert.Equal(new DateTime(2026, 12, 14, 10, 30, 0), item.GetProperty("completedAt").GetDateTime());
+        Assert.Equal(0, item.GetProperty("readingFinalLevel").GetInt32());
 
         var detail = await JsonAsync(await client.GetAsync($"/api/level-test/{id}/detail"));
-        Assert.Equal("Park", detail.GetProperty("header").GetProperty("studentName").GetString());
-        Assert.Equal(JsonValueKind.Null, detail.GetProperty("header").GetProperty("readingFinalLevel").ValueKind);
+        var header = detail.GetProperty("header");
+        Assert.Equal("Park", header.GetProperty("studentName").GetString());
+        Assert.Equal(4, header.GetProperty("wordFinalLevel").GetInt32());
+        Assert.Equal(0, header.GetProperty("readingFinalLevel").GetInt32());
+        Assert.Equal(new DateTime(2026, 12, 14, 10, 0, 0), header.GetProperty("startedAt").GetDateTime());
         var logs = detail.GetProperty("logs").EnumerateArray().ToList();
+        logs[0].GetProperty("answeredAt").GetDateTime();
         Assert.True(logs[0].GetProperty("isCorrect").GetBoolean());
         Assert.False(logs[1].GetProperty("isCorrect").GetBoolean());
 

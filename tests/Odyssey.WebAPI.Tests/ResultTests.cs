@@ -101,6 +101,8 @@ public class ResultTests
 
         var logs = await JsonAsync(await client.GetAsync($"/api/{module}results/{resultId}/logs"));
         Assert.Equal(new[] { 0, 1 }, Correctness(logs, module).OrderBy(c => c));
+        if (module == "reading")
+            Assert.All(logs.EnumerateArray(), l => Assert.Equal(Now, l.GetProperty("answeredAt").GetString()));
 
         var unknown = await client.PostAsJsonAsync($"/api/{module}result", Body(module, 999999));
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
@@ -131,12 +133,14 @@ public class ResultTests
         Assert.Equal(1, mastery.GetProperty("mastery2").GetInt32());
 
         var cards = await JsonAsync(await teacher.GetAsync("/api/diagnosis/students-with-card?academy_code=TEST"));
-        Assert.Contains(cards.EnumerateArray(), c => c.GetProperty("studentId").GetInt32() == studentId);
+        Assert.True(cards.EnumerateArray().Single(c => c.GetProperty("studentId").GetInt32() == studentId).GetProperty("classId").GetInt32() > 0);
         await _server.ExecuteSqlAsync("UPDATE DATA_USER_LOC SET schedule_days = '1234567' WHERE student_id = @studentId", new { studentId });
         var modules = await JsonAsync(await teacher.GetAsync($"/api/diagnosis/today-modules/{studentId}"));
         var word = modules.EnumerateArray().Single(m => m.GetProperty("module").GetString() == "WORD");
         Assert.Equal(50, word.GetProperty("bestScore").GetInt32());
-        Assert.Equal("NotStarted", modules.EnumerateArray().Single(m => m.GetProperty("module").GetString() == "READING").GetProperty("status").GetString());
+        var reading = modules.EnumerateArray().Single(m => m.GetProperty("module").GetString() == "READING");
+        Assert.Equal("NotStarted", reading.GetProperty("status").GetString());
+        Assert.Equal(0, reading.GetProperty("level").GetInt32());
     }
 
     [Fact]

@@ -22,6 +22,8 @@ public class StudentTests
         var all = await JsonAsync(await client.GetAsync("/api/students"));
         var listed = all.EnumerateArray().Single(s => s.GetProperty("studentId").GetInt32() == id);
         Assert.Equal(3, listed.GetProperty("word").GetProperty("currentLevel").GetInt32());
+        Assert.False(listed.GetProperty("orientationCompleted").GetBoolean());
+        Assert.True(listed.GetProperty("classId").GetInt32() > 0);
         Assert.Equal("S-ROSTER", (await JsonAsync(await client.GetAsync("/api/students/S-ROSTER"))).GetProperty("studentCode").GetString());
 
         var update = await client.PutAsJsonAsync($"/api/students/{id}", new { name = "Renamed", studentCode = "S-ROSTER2", level = 5 });
@@ -51,6 +53,8 @@ public class StudentTests
         await _server.CreateStudentAsync("S-LOGIN-DUP", client);
         var conflict = await client.PutAsJsonAsync($"/api/students/{id}", new { name = "X", studentCode = "S-LOGIN-DUP", level = 1 });
         Assert.Equal(HttpStatusCode.Conflict, conflict.StatusCode);
+        // The teacher client shows the text under "error".
+        Assert.Contains("S-LOGIN-DUP", (await JsonAsync(conflict)).GetProperty("error").GetString());
     }
 
     [Fact]

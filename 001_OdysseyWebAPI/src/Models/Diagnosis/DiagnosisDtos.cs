@@ -25,7 +25,7 @@ public class StudentCardBasicDto
     public int StudentId { get; set; }
     public string StudentCode { get; set; } = "";
     public string Name { get; set; } = "";
-    public int? ClassId { get; set; }
+    public int ClassId { get; set; }
 }
 
 public class ModuleStatusDto
@@ -39,8 +39,9 @@ public class ModuleStatusDto
     public string PositionLabel { get; set; } = "";
     public string? SessionStartedAt { get; set; }
     public long? ResultId { get; set; }
-    public int? Level { get; set; }
-    public int? UnitNo { get; set; }
+    /// <summary>오늘 결과가 없으면 0 (teacher 클라이언트는 정수로 읽는다).</summary>
+    public int Level { get; set; }
+    public int UnitNo { get; set; }
 }
 
 /// <summary>

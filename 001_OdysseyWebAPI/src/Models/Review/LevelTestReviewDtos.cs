@@ -1,15 +1,18 @@
 namespace Odyssey.WebAPI.Models.Review;
 
+// The teacher client reads the final levels as int (an untaken phase is 0) and the times as
+// DateTime, so they are typed that way here and go out as ISO 8601 whatever text was stored.
+
 public class LevelTestPendingItemDto
 {
     public int SubmissionId { get; set; }
     public string SubmissionCode { get; set; } = "";
     public string StudentName { get; set; } = "";
     public string Grade { get; set; } = "";
-    public string CompletedAt { get; set; } = "";
-    public int? WordFinalLevel { get; set; }
-    public int? GrammarFinalLevel { get; set; }
-    public int? ReadingFinalLevel { get; set; }
+    public DateTime CompletedAt { get; set; }
+    public int WordFinalLevel { get; set; }
+    public int GrammarFinalLevel { get; set; }
+    public int ReadingFinalLevel { get; set; }
 }
 
 public class LevelTestDetailHeaderDto
@@ -21,11 +24,11 @@ public class LevelTestDetailHeaderDto
     public string StudyPeriod { get; set; } = "";
     public string SelfLevel { get; set; } = "";
     public int StartLevel { get; set; }
-    public int? WordFinalLevel { get; set; }
-    public int? GrammarFinalLevel { get; set; }
-    public int? ReadingFinalLevel { get; set; }
-    public string StartedAt { get; set; } = "";
-    public string? CompletedAt { get; set; }
+    public int WordFinalLevel { get; set; }
+    public int GrammarFinalLevel { get; set; }
+    public int ReadingFinalLevel { get; set; }
+    public DateTime StartedAt { get; set; }
+    public DateTime CompletedAt { get; set; }
 }
 
 public class LevelTestDetailLogDto
@@ -39,7 +42,7 @@ public class LevelTestDetailLogDto
     public string? StudentAnswer { get; set; }
     public bool IsCorrect { get; set; }
     public int? TimeSpentSec { get; set; }
-    public string AnsweredAt { get; set; } = "";
+    public DateTime AnsweredAt { get; set; }
 }
 
 public class LevelTestDetailDto

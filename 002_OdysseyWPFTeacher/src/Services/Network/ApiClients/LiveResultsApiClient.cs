@@ -228,6 +228,7 @@ public class LiveResultsApiClient
         public string? StudentInput { get; set; }
         public int IsCorrect { get; set; }
         public double Score { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("answeredAt")]
         public string CreatedDt { get; set; } = "";
         public List<ReadingLogChunkDto>? Chunks { get; set; }
     }

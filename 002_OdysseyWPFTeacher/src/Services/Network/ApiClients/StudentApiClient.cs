@@ -254,6 +254,7 @@ namespace Odyssey.WPF.Teacher.Services.Network.ApiClients
 
         private class ErrorDto
         {
+            [System.Text.Json.Serialization.JsonPropertyName("error")]
             public string? Message { get; set; }
         }
     }

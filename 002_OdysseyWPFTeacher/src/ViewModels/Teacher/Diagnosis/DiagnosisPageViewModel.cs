@@ -34,6 +34,7 @@ public class DiagnosisPageViewModel : BaseViewModel
             // Set the flag before refreshing so the timer tick sees the page as active right away;
             // the refresh is fire-and-forget and its errors are swallowed inside RefreshAsync.
             _isActive = value;
+            LiveResultsVm.IsActive = value;
             if (value) RefreshAsync();
         }
     }
