@@ -2,8 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http.Connections;
-using Microsoft.AspNetCore.SignalR.Client;
+using Odyssey.WPF.Common.Models.Notification;
+using Odyssey.WPF.Common.Models.Realtime;
+using Odyssey.WPF.Common.Services.Realtime;
 using static Odyssey.WebAPI.Tests.ServerFixture;
 
 namespace Odyssey.WebAPI.Tests;
@@ -32,17 +33,12 @@ public class LevelTestTests
     public async Task Submitted_level_test_is_pushed_to_teachers_and_listed_read_and_deleted()
     {
         var client = _server.Anonymous();
-        var server = _server.Factory.Server;
-        await using var hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.BaseAddress, "/hubs/notifications?academyCode=TEST&userType=teacher&userCode=admin"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => server.CreateHandler();
-                o.Transports = HttpTransportType.LongPolling;
-            })
-            .Build();
-        var pushed = new TaskCompletionSource<JsonElement>();
-        hub.On<JsonElement>("ReceiveNotification", n => pushed.TrySetResult(n));
-        await hub.StartAsync();
+        // The teacher app's realtime client, joined as the app's login does.
+        var options = new SignalRConnectionOptions { BaseUrl = _server.BaseUrl, AcademyCode = "TEST", UserType = "teacher", UserCode = "admin" };
+        var realtime = new NotificationRealtimeClient(new SignalRConnectionManager(options));
+        var pushed = new TaskCompletionSource<NotificationItem>();
+        realtime.NotificationReceived += n => pushed.TrySetResult(n);
+        await realtime.StartAsync();
 
         var first = await JsonAsync(await client.PostAsJsonAsync("/api/level-test/submit", Submission("LT-PUSH")));
         var again = await JsonAsync(await client.PostAsJsonAsync("/api/level-test/submit", Submission("LT-PUSH")));
@@ -50,11 +46,11 @@ public class LevelTestTests
         Assert.Equal(submissionId, again.GetProperty("submission_id").GetInt64());
 
         var item = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("LEVEL_TEST_COMPLETED", item.GetProperty("type").GetString());
-        Assert.False(item.GetProperty("isRead").GetBoolean());
-        var payload = JsonDocument.Parse(item.GetProperty("payload").GetString()!).RootElement;
-        Assert.Equal(submissionId, payload.GetProperty("submissionId").GetInt64());
-        var notificationId = item.GetProperty("notificationId").GetInt32();
+        await realtime.StopAsync();
+        Assert.Equal("LEVEL_TEST_COMPLETED", item.Type);
+        Assert.False(item.IsRead);
+        Assert.Equal(submissionId, JsonDocument.Parse(item.Payload!).RootElement.GetProperty("submissionId").GetInt64());
+        var notificationId = item.NotificationId;
 
         var unread = await JsonAsync(await client.GetAsync("/api/notifications?academyCode=TEST&userType=teacher&userCode=admin"));
         Assert.Contains(unread.EnumerateArray(), n => n.GetProperty("notificationId").GetInt32() == notificationId);

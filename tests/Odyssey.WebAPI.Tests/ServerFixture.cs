@@ -34,7 +34,14 @@ public class ServerFixture : IDisposable
         var centralAiUrl = _centralAi.Urls.First();
         Factory = new WebApplicationFactory<Program>()
             .WithWebHostBuilder(b => b.UseSetting("CentralAi:BaseUrl", centralAiUrl));
+        // Kestrel on a free loopback port, so the teacher app's own SignalR client can connect.
+        Factory.UseKestrel(0);
+        Factory.StartServer();
+        BaseUrl = Factory.CreateClient().BaseAddress!.ToString();
     }
+
+    /// <summary>The server's address on 127.0.0.1, as the teacher app's MiniServerBaseUrl.</summary>
+    public string BaseUrl { get; }
 
     public HttpClient Anonymous() => Factory.CreateClient();
 
