@@ -12,6 +12,9 @@ public class NotificationHub : Hub
     public const string Path = "/hubs/notifications";
     public const string ClientMethod = "ReceiveNotification";
 
+    /// <summary>academy_{code}[_{userType}[_{userCode}]] — the hub joins these, NotificationService sends to one.</summary>
+    public static string GroupName(params string[] parts) => "academy_" + string.Join("_", parts);
+
     public override async Task OnConnectedAsync()
     {
         var query = Context.GetHttpContext()?.Request.Query;
@@ -21,12 +24,12 @@ public class NotificationHub : Hub
 
         if (!string.IsNullOrWhiteSpace(academyCode))
         {
-            await Groups.AddToGroupAsync(Context.ConnectionId, $"academy_{academyCode}");
+            await Groups.AddToGroupAsync(Context.ConnectionId, GroupName(academyCode));
             if (!string.IsNullOrWhiteSpace(userType))
             {
-                await Groups.AddToGroupAsync(Context.ConnectionId, $"academy_{academyCode}_{userType}");
+                await Groups.AddToGroupAsync(Context.ConnectionId, GroupName(academyCode, userType));
                 if (!string.IsNullOrWhiteSpace(userCode))
-                    await Groups.AddToGroupAsync(Context.ConnectionId, $"academy_{academyCode}_{userType}_{userCode}");
+                    await Groups.AddToGroupAsync(Context.ConnectionId, GroupName(academyCode, userType, userCode));
             }
         }
 

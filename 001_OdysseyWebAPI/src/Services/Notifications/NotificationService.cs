@@ -50,10 +50,10 @@ public class NotificationService
         }
 
         var group = request.TargetUserType == "all"
-            ? $"academy_{request.AcademyCode}"
+            ? NotificationHub.GroupName(request.AcademyCode)
             : string.IsNullOrEmpty(request.TargetUserCode)
-                ? $"academy_{request.AcademyCode}_{request.TargetUserType}"
-                : $"academy_{request.AcademyCode}_{request.TargetUserType}_{request.TargetUserCode}";
+                ? NotificationHub.GroupName(request.AcademyCode, request.TargetUserType)
+                : NotificationHub.GroupName(request.AcademyCode, request.TargetUserType, request.TargetUserCode);
 
         await _hub.Clients.Group(group).SendAsync(NotificationHub.ClientMethod, item);
     }
