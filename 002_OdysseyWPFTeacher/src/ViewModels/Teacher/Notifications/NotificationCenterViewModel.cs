@@ -123,7 +123,7 @@ public class NotificationCenterViewModel : BaseViewModel
         InvokeOnUi(() =>
         {
             var found = Items.FirstOrDefault(x => x.NotificationId == notificationId);
-            if (found != null && !found.IsRead)
+            if (found != null)
             {
                 // Removing and reinserting at the same index keeps the position while forcing
                 // bound templates to refresh the read state.

@@ -149,6 +149,7 @@ public class StudentSettingsTabViewModel : BaseViewModel
                 {
                     _student.Name = _editName;
                     _student.StudentCode = _editStudentCode;
+                    _student.Level = _editLevel;
                     // Student is still the same instance, so its change is raised by hand for
                     // bindings on its fields.
                     OnPropertyChanged(nameof(Student));
