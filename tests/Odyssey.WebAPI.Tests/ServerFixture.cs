@@ -33,8 +33,10 @@ public class ServerFixture : IDisposable
         _centralAi.StartAsync().GetAwaiter().GetResult();
         var centralAiUrl = _centralAi.Urls.First();
         Factory = new WebApplicationFactory<Program>()
-            .WithWebHostBuilder(b => b.UseSetting("CentralAi:BaseUrl", centralAiUrl));
-        // Kestrel on a free loopback port, so the teacher app's own SignalR client can connect.
+            .WithWebHostBuilder(b => b.UseSetting("CentralAi:BaseUrl", centralAiUrl)
+                .UseSetting("Urls", "http://127.0.0.1:0"));
+        // Kestrel on a free loopback port of its own (not appsettings' Urls, which a running
+        // server may hold), so the teacher app's own SignalR client can connect.
         Factory.UseKestrel(0);
         Factory.StartServer();
         BaseUrl = Factory.CreateClient().BaseAddress!.ToString();
