@@ -15,7 +15,7 @@ public class ResultTests
     public ResultTests(ServerFixture server) => _server = server;
 
     /// <summary>A result body for the module, with one right and one wrong log item.</summary>
-    private static object Body(string module, int s) => module switch
+    internal static object Body(string module, int s) => module switch
     {
         "word" => new
         {

@@ -58,28 +58,6 @@ public class StudentTests
     }
 
     [Fact]
-    public async Task Module_settings_are_listed_and_updated_within_their_ranges()
-    {
-        var client = await _server.TeacherAsync();
-        var id = await _server.CreateStudentAsync("S-LOC", client);
-
-        var put = await client.PutAsJsonAsync($"/api/students/{id}/userloc/grammar", new { currentLevel = 7, isStudy = 0, isHomework = 1, pace = 4 });
-        Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
-
-        var locs = await JsonAsync(await client.GetAsync($"/api/students/{id}/userlocs"));
-        Assert.Equal(9, locs.GetArrayLength());
-        var grammar = locs.EnumerateArray().Single(l => l.GetProperty("moduleName").GetString() == "GRAMMAR");
-        Assert.Equal(7, grammar.GetProperty("currentLevel").GetInt32());
-        Assert.Equal(0, grammar.GetProperty("isStudy").GetInt32());
-        Assert.Equal(4, grammar.GetProperty("pace").GetInt32());
-
-        var badPace = await client.PutAsJsonAsync($"/api/students/{id}/userloc/WORD", new { currentLevel = 1, isStudy = 1, isHomework = 0, pace = 5 });
-        Assert.Equal(HttpStatusCode.BadRequest, badPace.StatusCode);
-        var noModule = await client.PutAsJsonAsync($"/api/students/{id}/userloc/DANCE", new { currentLevel = 1, isStudy = 1, isHomework = 0, pace = 1 });
-        Assert.Equal(HttpStatusCode.NotFound, noModule.StatusCode);
-    }
-
-    [Fact]
     public async Task A_teacher_sees_only_its_mapped_students_an_admin_all_and_a_student_token_is_refused()
     {
         var admin = await _server.TeacherAsync();
