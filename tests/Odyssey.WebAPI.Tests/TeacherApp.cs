@@ -23,6 +23,8 @@ public sealed class TeacherApp : IAsyncDisposable
 {
     private readonly ServiceProvider _services;
 
+    public static readonly string[] Modules = { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
+
     public SoundRecorder Sound { get; } = new();
 
     public TeacherApp(ServerFixture server)
@@ -76,10 +78,9 @@ public sealed class TeacherApp : IAsyncDisposable
     /// <summary>Creates a student through the app's own client and returns its id.</summary>
     public async Task<int> AddStudentAsync(string studentCode)
     {
-        var modules = new[] { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
         var students = Get<StudentApiClient>();
         var added = await students.AddStudentAsync(studentCode, "Student " + studentCode, 2,
-            modules.ToDictionary(m => m, _ => 3), modules.ToDictionary(m => m, _ => 1));
+            Modules.ToDictionary(m => m, _ => 3), Modules.ToDictionary(m => m, _ => 1));
         Assert.True(added.IsSuccess, added.Message);
         return (await students.GetAllStudentsAsync()).Single(s => s.StudentCode == studentCode).StudentId;
     }

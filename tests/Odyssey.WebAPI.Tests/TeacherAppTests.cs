@@ -109,9 +109,8 @@ public class TeacherAppTests
         Assert.True((await students.DeactivateStudentAsync(id)).IsSuccess);
         Assert.DoesNotContain(await students.GetAllStudentsAsync(), s => s.StudentId == id);
         Assert.Contains(await students.GetDeletedStudentsAsync(), s => s.StudentId == id);
-        var modules = new[] { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
         var restored = await students.RestoreStudentAsync(id, "Back", "S-T4-BACK",
-            modules.ToDictionary(m => m, _ => 5), modules.ToDictionary(m => m, _ => 1));
+            TeacherApp.Modules.ToDictionary(m => m, _ => 5), TeacherApp.Modules.ToDictionary(m => m, _ => 1));
         Assert.True(restored.IsSuccess, restored.Message);
         Assert.Equal("S-T4-BACK", (await students.GetAllStudentsAsync()).Single(s => s.StudentId == id).StudentCode);
 
