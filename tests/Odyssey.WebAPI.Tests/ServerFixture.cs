@@ -59,21 +59,23 @@ public class ServerFixture : IDisposable
         return client;
     }
 
+    /// <summary>The nine modules every student has a row for.</summary>
+    public static readonly string[] Modules = { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
+
     /// <summary>Creates a student through POST /api/students (admin) and returns its id.</summary>
     public async Task<int> CreateStudentAsync(string studentCode, HttpClient? teacher = null)
     {
         teacher ??= await TeacherAsync();
-        var modules = new[] { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
         var res = await teacher.PostAsJsonAsync("/api/students", new
         {
             academyCode = "TEST",
             studentCode,
             name = "Student " + studentCode,
             level = 2,
-            moduleLevels = modules.ToDictionary(m => m, _ => 3),
-            moduleActivations = modules.ToDictionary(m => m, _ => 1),
-            moduleHomeworks = modules.ToDictionary(m => m, _ => 0),
-            modulePaces = modules.ToDictionary(m => m, _ => 2)
+            moduleLevels = Modules.ToDictionary(m => m, _ => 3),
+            moduleActivations = Modules.ToDictionary(m => m, _ => 1),
+            moduleHomeworks = Modules.ToDictionary(m => m, _ => 0),
+            modulePaces = Modules.ToDictionary(m => m, _ => 2)
         });
         Assert.Equal(System.Net.HttpStatusCode.Created, res.StatusCode);
         var body = await res.Content.ReadFromJsonAsync<JsonElement>();

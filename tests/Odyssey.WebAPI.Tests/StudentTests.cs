@@ -8,7 +8,6 @@ namespace Odyssey.WebAPI.Tests;
 [Collection("server")]
 public class StudentTests
 {
-    private static readonly string[] Modules = { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
     private readonly ServerFixture _server;
 
     public StudentTests(ServerFixture server) => _server = server;

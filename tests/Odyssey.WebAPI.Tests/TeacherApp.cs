@@ -23,8 +23,6 @@ public sealed class TeacherApp : IAsyncDisposable
 {
     private readonly ServiceProvider _services;
 
-    public static readonly string[] Modules = { "WORD", "GRAMMAR", "SYNTAX", "READING", "SPEAKING", "WRITING", "LISTENING", "PHONICS", "READING2" };
-
     public SoundRecorder Sound { get; } = new();
 
     public TeacherApp(ServerFixture server)
@@ -66,11 +64,11 @@ public sealed class TeacherApp : IAsyncDisposable
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
     /// <summary>Starts the app's data store, as App.OnStartup does, and logs the teacher in.</summary>
-    public static async Task<TeacherApp> LoginAsync(ServerFixture server, string teacherCode = "admin")
+    public static async Task<TeacherApp> LoginAsync(ServerFixture server)
     {
         var app = new TeacherApp(server);
         await app.Get<DataDatabaseService>().InitializeAsync();
-        var result = await app.Get<ITeacherAuthService>().LoginAsync(teacherCode);
+        var result = await app.Get<ITeacherAuthService>().LoginAsync("admin");
         Assert.True(result.Success, result.ErrorMessage);
         return app;
     }
@@ -80,7 +78,7 @@ public sealed class TeacherApp : IAsyncDisposable
     {
         var students = Get<StudentApiClient>();
         var added = await students.AddStudentAsync(studentCode, "Student " + studentCode, 2,
-            Modules.ToDictionary(m => m, _ => 3), Modules.ToDictionary(m => m, _ => 1));
+            ServerFixture.Modules.ToDictionary(m => m, _ => 3), ServerFixture.Modules.ToDictionary(m => m, _ => 1));
         Assert.True(added.IsSuccess, added.Message);
         return (await students.GetAllStudentsAsync()).Single(s => s.StudentCode == studentCode).StudentId;
     }

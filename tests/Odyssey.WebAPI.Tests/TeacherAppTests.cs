@@ -110,7 +110,7 @@ public class TeacherAppTests
         Assert.DoesNotContain(await students.GetAllStudentsAsync(), s => s.StudentId == id);
         Assert.Contains(await students.GetDeletedStudentsAsync(), s => s.StudentId == id);
         var restored = await students.RestoreStudentAsync(id, "Back", "S-T4-BACK",
-            TeacherApp.Modules.ToDictionary(m => m, _ => 5), TeacherApp.Modules.ToDictionary(m => m, _ => 1));
+            Modules.ToDictionary(m => m, _ => 5), Modules.ToDictionary(m => m, _ => 1));
         Assert.True(restored.IsSuccess, restored.Message);
         Assert.Equal("S-T4-BACK", (await students.GetAllStudentsAsync()).Single(s => s.StudentId == id).StudentCode);
 
