@@ -227,23 +227,26 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// async void here means WPF does not wait for the awaits, so shutdown may go ahead before they
-    /// finish.
+    /// The stops run on the thread pool and are waited for, so shutdown goes on only after they
+    /// finish, and their awaits need no dispatcher.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
-        try
+        Task.Run(async () =>
         {
-            // A failure while stopping notifications is logged and does not block stopping and
-            // disposing the host.
-            await _host.Services.GetRequiredService<NotificationCenterService>().StopAsync();
-        }
-        catch (Exception ex)
-        {
-            _host.Services.GetRequiredService<LogService>().Error("[NotificationCenterService.StopAsync] 종료 실패", ex);
-        }
+            try
+            {
+                // A failure while stopping notifications is logged and does not block stopping and
+                // disposing the host.
+                await _host.Services.GetRequiredService<NotificationCenterService>().StopAsync();
+            }
+            catch (Exception ex)
+            {
+                _host.Services.GetRequiredService<LogService>().Error("[NotificationCenterService.StopAsync] 종료 실패", ex);
+            }
 
-        await _host.StopAsync();
+            await _host.StopAsync();
+        }).GetAwaiter().GetResult();
         _host.Dispose();
         base.OnExit(e);
     }

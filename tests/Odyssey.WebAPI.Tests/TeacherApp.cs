@@ -25,7 +25,7 @@ public sealed class TeacherApp : IAsyncDisposable
 
     public SoundRecorder Sound { get; } = new();
 
-    public TeacherApp(ServerFixture server)
+    public TeacherApp(ServerFixture server, Func<IApiService, IApiService>? api = null)
     {
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["MiniServerBaseUrl"] = server.BaseUrl })
@@ -36,7 +36,7 @@ public sealed class TeacherApp : IAsyncDisposable
         services.AddSingleton(_ => new LogService("teacher"));
         services.AddSingleton<SessionService>();
         services.AddSingleton<AcademyContext>();
-        services.AddSingleton<IApiService, ApiService>();
+        services.AddSingleton<IApiService>(_ => (api ?? (a => a))(new ApiService(config)));
         services.AddSingleton(_ => new DataDatabaseService("teacher"));
         services.AddSingleton<ITeacherAuthService, TeacherAuthService>();
         services.AddSingleton<ICompletionSoundService>(Sound);
@@ -87,6 +87,28 @@ public sealed class TeacherApp : IAsyncDisposable
     {
         await Get<NotificationCenterService>().StopAsync();
         await _services.DisposeAsync();
+    }
+
+    /// <summary>
+    /// The app's IApiService, running a step after the server has answered a notification list and
+    /// before the app reads the reply.
+    /// </summary>
+    public sealed class StepAfterNotificationList(IApiService api, Func<Task> step) : IApiService
+    {
+        public async Task<string> GetAsync(string url)
+        {
+            var json = await api.GetAsync(url);
+            if (url.StartsWith("/api/notifications?")) await step();
+            return json;
+        }
+
+        public Task<HttpResponseMessage> GetRawAsync(string url) => api.GetRawAsync(url);
+        public Task<HttpResponseMessage> PostRawAsync(string url, object body) => api.PostRawAsync(url, body);
+        public Task<HttpResponseMessage> PutRawAsync(string url, object body) => api.PutRawAsync(url, body);
+        public Task<HttpResponseMessage> DeleteRawAsync(string url) => api.DeleteRawAsync(url);
+        public Task PatchAsync(string url, object body) => api.PatchAsync(url, body);
+        public Task DeleteAsync(string url) => api.DeleteAsync(url);
+        public void SetAuthToken(string? token) => api.SetAuthToken(token);
     }
 
     public sealed class SoundRecorder : ICompletionSoundService

@@ -232,6 +232,24 @@ public class TeacherAppTests
     }
 
     [Fact]
+    public async Task T8_a_notification_pushed_while_the_center_loads_its_list_is_kept()
+    {
+        var pushed = new TaskCompletionSource<NotificationItem>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var app = new TeacherApp(_server, api => new TeacherApp.StepAfterNotificationList(api, async () =>
+        {
+            await _server.Anonymous().PostAsJsonAsync("/api/level-test/submit", LevelTestTests.Submission("LT-T8-LOAD"));
+            await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }));
+        var center = app.Get<NotificationCenterService>();
+        center.NotificationAdded += n => pushed.TrySetResult(n);
+        await app.Get<DataDatabaseService>().InitializeAsync();
+        Assert.True((await app.Get<ITeacherAuthService>().LoginAsync("admin")).Success);
+
+        var item = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains(center.GetSnapshot(), n => n.NotificationId == item.NotificationId);
+    }
+
+    [Fact]
     public async Task T9_academy_settings_are_read_and_saved()
     {
         await using var app = await TeacherApp.LoginAsync(_server);

@@ -108,18 +108,18 @@ public class NotificationCenterService
                 isRead: false,
                 limit: 50);
 
-            // Clear then Add under the lock replaces the list in full; an item pushed in real time
-            // before this point is dropped unless the REST result also holds it.
+            // Under the lock the REST result replaces the items it holds; an item pushed in real
+            // time while the load ran and missing from the result stays ahead of it.
             lock (_lock)
             {
-                _items.Clear();
+                _items.RemoveAll(x => items.Any(i => i.NotificationId == x.NotificationId));
                 foreach (var item in items)
                 {
                     _items.Add(item);
                 }
             }
 
-            // 데이터 로딩 완료 알림 (Clear+Add 직후)
+            // 데이터 로딩 완료 알림 (목록 반영 직후)
             NotificationsReloaded?.Invoke();
         }
         catch (Exception ex)

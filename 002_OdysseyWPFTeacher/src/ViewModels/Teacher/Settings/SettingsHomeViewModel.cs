@@ -28,6 +28,8 @@ public class SettingsHomeViewModel : BaseViewModel
 
     public RelayCommand SaveCommand { get; }
 
+    private int _saveCount;
+
     private readonly AcademyContext _academyContext;
 
     public SettingsHomeViewModel(AcademyApiClient academyApi, AcademyContext academyContext)
@@ -44,15 +46,17 @@ public class SettingsHomeViewModel : BaseViewModel
                 WeeklyClassCount = WeeklyClassCount,
                 AttentionScoreThreshold = AttentionScoreThreshold
             };
+            var save = ++_saveCount;
             var result = await _academyApi.UpdateSettingsAsync(info);
             if (result.IsSuccess)
                 SaveMessage = "저장되었습니다.";
             else
                 SaveMessage = "저장 실패: " + result.Message;
-            // The message clears after two seconds; a second save inside that window is cleared by
-            // the first save's timer.
+            // The message clears after two seconds; only the latest save's timer clears it, so a
+            // second save inside that window keeps its message for its own two seconds.
             await Task.Delay(2000);
-            SaveMessage = string.Empty;
+            if (save == _saveCount)
+                SaveMessage = string.Empty;
         });
         // Loading is started without awaiting, so fields read as empty or zero until the request
         // returns and any load failure is not observed here.

@@ -271,6 +271,9 @@ namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Students
                 // ① 크롭 후 파일 저장
                 await Task.Run(() =>
                     PhotoCropHelper.SaveCropped(_loadedBitmap, scale, translateX, translateY, savedFilePath));
+                // Once written, the file is whole and may be the one the database row names, so a
+                // later failure keeps it.
+                savedFilePath = null;
 
                 // ② DB 경로 갱신
                 var updatedAt = DateTime.Now.ToString("o");

@@ -69,10 +69,15 @@ public class StudentWorkspaceViewModel : BaseViewModel
 
     public async Task LoadAsync(StudentInfo student)
     {
+        // Each tab is loaded only while this student is still the one shown; a newer selection
+        // loads the tabs for itself.
         Student = student;
         await Overview.LoadAsync(student);
+        if (Student != student) return;
         await Results.LoadAsync(student.StudentId);
+        if (Student != student) return;
         await Progress.LoadAsync(student.StudentId);
+        if (Student != student) return;
         await Settings.LoadAsync(student);
     }
 

@@ -222,18 +222,19 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Results.Builders
             var rowGroup = new TableRowGroup();
             table.RowGroups.Add(rowGroup);
 
-            // The left half shows items 1 to 10 and the right half shows items 11 to 20 on the
-            // same rows. For example, with 13 words, rows 1 to 3 are full and rows 4 to 10 have
-            // empty right halves.
-            int half = System.Math.Min(wrongWords.Count, 10);
+            // Each block of 20 words takes ten rows: the left half shows items 1 to 10 and the
+            // right half shows items 11 to 20 on the same rows, then 21 to 30 beside 31 to 40, and
+            // so on. For example, with 13 words, rows 1 to 3 are full and rows 4 to 10 have empty
+            // right halves.
+            int rows = wrongWords.Count / 20 * 10 + System.Math.Min(wrongWords.Count % 20, 10);
 
-            for (int i = 0; i < half; i++)
+            for (int i = 0; i < rows; i++)
             {
                 var row = new TableRow();
-                int leftIndex = i;
+                int leftIndex = i / 10 * 20 + i % 10;
                 AddTestCells(row, leftIndex + 1, wrongWords[leftIndex], mode);
 
-                int rightIndex = i + 10;
+                int rightIndex = leftIndex + 10;
                 if (rightIndex < wrongWords.Count)
                     AddTestCells(row, rightIndex + 1, wrongWords[rightIndex], mode);
                 else

@@ -63,12 +63,13 @@ namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Students.Controls
             VisibleStudents.Clear();
 
             // A load failure is shown in StatusMessage and leaves an empty list; the exception is
-            // not rethrown.
+            // not rethrown. A successful load clears an earlier failure message.
             try
             {
                 var students = await _studentApi.GetDeletedStudentsAsync();
                 foreach (var s in students)
                     AllStudents.Add(new StudentRow(s));
+                StatusMessage = string.Empty;
             }
             catch (Exception ex)
             {

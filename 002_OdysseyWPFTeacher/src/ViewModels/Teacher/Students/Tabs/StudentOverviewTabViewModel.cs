@@ -47,11 +47,17 @@ public class StudentOverviewTabViewModel : BaseViewModel
         RefreshPhoto();
         try
         {
+            // A reply for a student no longer shown is dropped, and the lists are cleared again so
+            // a repeated load of the same student does not add its rows twice.
             var mastery = await _masteryApi.GetWordMasteryAsync(student.StudentId);
+            var pendings = await _diagnosisApi.GetPendingForStudentAsync(student.StudentId);
+            if (Student != student) return;
+            WordMastery.Clear();
+            PendingDiagnoses.Clear();
             for (int level = 0; level <= 4; level++)
                 WordMastery.Add(mastery[level]);
 
-            foreach (var pending in await _diagnosisApi.GetPendingForStudentAsync(student.StudentId))
+            foreach (var pending in pendings)
                 PendingDiagnoses.Add(pending);
             OnPropertyChanged(nameof(HasPendingDiagnoses));
         }

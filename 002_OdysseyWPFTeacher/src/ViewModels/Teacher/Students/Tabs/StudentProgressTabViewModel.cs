@@ -33,17 +33,26 @@ public class StudentProgressTabViewModel : BaseViewModel
     private string _statusMessage = string.Empty;
     public string StatusMessage { get => _statusMessage; set => SetProperty(ref _statusMessage, value); }
 
+    private int _studentId;
+
     public StudentProgressTabViewModel(ProgressApiClient progressApi) => _progressApi = progressApi;
 
     public async Task LoadAsync(int studentId)
     {
         Clear();
+        _studentId = studentId;
         try
         {
-            foreach (var loc in await _progressApi.GetAllUserLocsAsync(studentId))
+            // A reply for a student no longer shown is dropped, and the list is cleared again so a
+            // repeated load of the same student does not add its rows twice.
+            var locs = await _progressApi.GetAllUserLocsAsync(studentId);
+            var wordLoc = await _progressApi.GetWordUserLocAsync(studentId);
+            if (_studentId != studentId) return;
+            Modules.Clear();
+            foreach (var loc in locs)
                 Modules.Add(loc);
             SelectedModule = Modules.FirstOrDefault(m => m.ModuleName == "WORD") ?? Modules.FirstOrDefault();
-            WordLoc = await _progressApi.GetWordUserLocAsync(studentId);
+            WordLoc = wordLoc;
         }
         catch (Exception ex)
         {
@@ -53,6 +62,7 @@ public class StudentProgressTabViewModel : BaseViewModel
 
     public void Clear()
     {
+        _studentId = 0;
         Modules.Clear();
         SelectedModule = null;
         WordLoc = null;

@@ -88,6 +88,10 @@ public class StudentResultsTabViewModel : BaseViewModel
         WordResults.Clear();
         // At most 50 summaries are requested per student.
         var items = await _resultsApi.GetWordResultsAsync(studentId, limit: 50);
+        // A reply for a student no longer selected is dropped, and the list is cleared again so a
+        // repeated load of the same student does not add its rows twice.
+        if (_currentStudentId != studentId) return;
+        WordResults.Clear();
         foreach (var item in items)
             WordResults.Add(item);
 

@@ -250,6 +250,8 @@ public class StudentSettingsTabViewModel : BaseViewModel
             // ToDictionary throws on a duplicate ModuleName, which lands in the catch below and
             // leaves the panel unchanged.
             var records = await _apiClient.GetUserLocsAsync(student.StudentId);
+            // A reply for a student no longer shown is dropped.
+            if (_currentStudentId != student.StudentId) return;
             var moduleMap = records.ToDictionary(
                 r => r.ModuleName,
                 r => (r.CurrentLevel, r.IsStudy == 1, r.IsHomework == 1, r.Pace));
