@@ -523,6 +523,9 @@ public class StudentController : ControllerBase
         {
             return BadRequest(new { error = "AcademyCode, StudentCode, Name 은 필수입니다." });
         }
+        // A new code may not look like a soft-deleted one, as in Update and Restore.
+        if (dto.StudentCode.StartsWith("DELETED_"))
+            return BadRequest(new { error = "StudentCode 는 'DELETED_' 로 시작할 수 없습니다." });
 
         // 9모듈 파라미터 딕셔너리는 모두 필수
         if (dto.ModuleLevels == null || dto.ModuleLevels.Count == 0)

@@ -109,7 +109,9 @@ namespace Odyssey.WebAPI.Controllers.Results
             }
             catch (Exception ex)
             {
-                await tx.RollbackAsync();
+                // After the commit (a failed notification) there is nothing to roll back.
+                if (tx.Connection != null)
+                    await tx.RollbackAsync();
                 Console.WriteLine("[오류] LevelTest Submit: " + ex.Message);
                 return StatusCode(500, new { success = false, error = ex.Message });
             }
