@@ -7,7 +7,7 @@ using Odyssey.WebAPI.Services.Database;
 namespace Odyssey.WebAPI.Controllers.Auth;
 
 /// <summary>
-/// 학생 인증 컨트롤러 (서버 인증 아키텍처 v1.0).
+/// 학생 인증 컨트롤러.
 /// uuid_v4 토큰을 발행한다.
 /// </summary>
 [ApiController]
@@ -48,7 +48,7 @@ public class AuthController : ControllerBase
         if (student is null)
             return Unauthorized(new { message = "등록되지 않은 학생 코드입니다." });
 
-        // 토큰 발행 — 만료시각은 ISO 포맷 문자열로 통일한다 (v8.8.12 패턴 준수).
+        // 토큰 발행 — 만료시각은 ISO 포맷 문자열로 통일한다.
         var token = Guid.NewGuid().ToString("N");
         var expiresAtIso = DateTime.UtcNow.Add(TokenLifetime).ToString("o");
 

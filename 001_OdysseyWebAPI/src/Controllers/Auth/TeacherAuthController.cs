@@ -7,7 +7,7 @@ using Odyssey.WebAPI.Services.Database;
 namespace Odyssey.WebAPI.Controllers.Auth;
 
 /// <summary>
-/// 선생님 인증 컨트롤러 (서버 인증 아키텍처 v1.0).
+/// 선생님 인증 컨트롤러.
 /// 학생 로그인(AuthController) 과는 별도 저장소(DATA_TEACHER_INFO)를 사용한다.
 /// </summary>
 [ApiController]

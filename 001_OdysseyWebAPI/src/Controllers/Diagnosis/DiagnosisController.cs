@@ -96,7 +96,7 @@ namespace Odyssey.WebAPI.Controllers.Diagnosis
 
             await using var conn = new SqliteConnection(_db.ConnectionString);
 
-            // ✅ 오늘 학습한 모듈을 (Module, ResultId, ...) 형식으로 통합:
+            // 오늘 학습한 모듈을 (Module, ResultId, ...) 형식으로 통합:
             //    각 모듈에 자기 배정 필드명이 다르므로 alias 로 매핑.
             var sql = @"
             WITH today_results AS (

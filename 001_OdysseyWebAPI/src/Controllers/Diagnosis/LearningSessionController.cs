@@ -6,7 +6,7 @@ using Odyssey.WebAPI.Services.Database;
 namespace Odyssey.WebAPI.Controllers.Diagnosis;
 
 /// <summary>
-/// 학습 세션 시작/종료 엔드포인트 (v8.9).
+/// 학습 세션 시작/종료 엔드포인트.
 ///
 /// 호출 패턴:
 ///   POST /learning-session/start  → session_id 응답
@@ -80,7 +80,7 @@ public class LearningSessionController : ControllerBase
                 message = "academyCode, studentId, moduleName are required" });
         }
 
-        // ⭐ v8.9.1 가드 — STUDENT 는 자기 세션만
+        // 가드 — STUDENT 는 자기 세션만
         if (!CanOperateSession(body.StudentId))
         {
             _logger.LogWarning(
@@ -173,7 +173,7 @@ public class LearningSessionController : ControllerBase
         await using var conn = new SqliteConnection(_db.ConnectionString);
         await conn.OpenAsync();
 
-        // ⭐ v8.9.1 가드 — 세션 소유자 검증
+        // 가드 — 세션 소유자 검증
         var owner = await conn.QuerySingleOrDefaultAsync<(long Id, int StudentId, string? EndedAt)>(@"
             SELECT session_id AS Id,
                    student_id AS StudentId,

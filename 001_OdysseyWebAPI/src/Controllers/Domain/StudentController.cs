@@ -227,7 +227,7 @@ public class StudentController : ControllerBase
         var locsByStudent = locs.GroupBy(l => l.StudentId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        var massByStudent = masteries.GroupBy(m => m.StudentId)
+        var masteriesByStudent = masteries.GroupBy(m => m.StudentId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
         // 5) students 리스트에 채움
@@ -245,7 +245,7 @@ public class StudentController : ControllerBase
             }
 
             // Students with no DATA_WORD_STATUS rows keep the DTO's default counts.
-            if (massByStudent.TryGetValue(s.StudentId, out var sMasteries))
+            if (masteriesByStudent.TryGetValue(s.StudentId, out var sMasteries))
             {
                 foreach (var m in sMasteries)
                 {
@@ -483,8 +483,7 @@ public class StudentController : ControllerBase
 
         // 교사는 연결된 학생만 상세 조회 가능. CanAccessStudentAsync는 admin=true,
         // teacher=map 존재 여부, 그 외 role=false로 판정한다.
-        var canAccess = await CanAccessStudentAsync(conn, role, userId, row.StudentId);
-        if (!canAccess)
+        if (!await CanAccessStudentAsync(conn, role, userId, row.StudentId))
             return Forbid();
 
         return Ok(row);
@@ -765,8 +764,7 @@ public class StudentController : ControllerBase
         if (dto.StudentCode.StartsWith("DELETED_"))
             return BadRequest(new { error = "StudentCode 는 'DELETED_' 로 시작할 수 없습니다." });
 
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);
@@ -832,8 +830,7 @@ public class StudentController : ControllerBase
         if (dto.Pace < 1 || dto.Pace > 4)
             return BadRequest(new { error = "Pace 는 1~4 사이여야 합니다." });
 
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);
@@ -873,8 +870,7 @@ public class StudentController : ControllerBase
     [HttpDelete("{id:int}")]
     public async Task<IActionResult> Delete(int id)
     {
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);
@@ -944,8 +940,7 @@ public class StudentController : ControllerBase
 
         // The guard looks only at the map, so a teacher still mapped to a soft-deleted student may
         // restore it.
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);
@@ -1151,8 +1146,7 @@ public class StudentController : ControllerBase
         if (dto.ClassId <= 0)
             return BadRequest(new { error = "ClassId 는 1 이상이어야 합니다." });
 
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);
@@ -1219,8 +1213,7 @@ public class StudentController : ControllerBase
     [HttpGet("/api/students/{id:int}/wordresults")]
     public async Task<ActionResult<List<StudentWordResultDto>>> GetWordResults(int id, [FromQuery] int limit = 20)
     {
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         // Clamp examples: a limit of 0 or -5 becomes 20, 500 becomes 200, and 50 stays 50. The
@@ -1263,8 +1256,7 @@ public class StudentController : ControllerBase
     [HttpGet("/api/students/{id:int}/grammarresults")]
     public async Task<ActionResult<List<StudentGrammarResultDto>>> GetGrammarResults(int id, [FromQuery] int limit = 20)
     {
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         // Same guard, clamp and connection handling as GetWordResults.
@@ -1300,8 +1292,7 @@ public class StudentController : ControllerBase
     [HttpGet("/api/students/{id:int}/syntaxresults")]
     public async Task<ActionResult<List<StudentSyntaxResultDto>>> GetSyntaxResults(int id, [FromQuery] int limit = 20)
     {
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         // Same guard, clamp and connection handling as GetWordResults.
@@ -1340,8 +1331,7 @@ public class StudentController : ControllerBase
     [HttpGet("/api/students/{id:int}/userlocs")]
     public async Task<ActionResult<List<UserLocDto>>> GetUserLocs(int id)
     {
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);
@@ -1379,8 +1369,7 @@ public class StudentController : ControllerBase
     [HttpGet("/api/students/{id:int}/mastery/word")]
     public async Task<ActionResult<WordMasteryDto>> GetWordMastery(int id)
     {
-        var accessGuard = await EnsureCanAccessAsync(id);
-        if (!accessGuard)
+        if (!await EnsureCanAccessAsync(id))
             return Forbid();
 
         using var conn = new SqliteConnection(_db.ConnectionString);

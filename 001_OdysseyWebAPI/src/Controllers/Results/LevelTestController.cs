@@ -1,5 +1,6 @@
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Data.Sqlite;
 using Odyssey.WebAPI.Models.Notification;
 using Odyssey.WebAPI.Models.Result;
 using Odyssey.WebAPI.Services.Database;
@@ -25,7 +26,7 @@ namespace Odyssey.WebAPI.Controllers.Results
         [HttpPost("submit")]
         public async Task<IActionResult> Submit([FromBody] LevelTestSubmissionDto dto)
         {
-            await using var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+            await using var conn = new SqliteConnection(_db.ConnectionString);
             await conn.OpenAsync();
 
             var existingId = await conn.ExecuteScalarAsync<long?>(@"

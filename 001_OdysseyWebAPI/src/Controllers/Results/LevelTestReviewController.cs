@@ -1,8 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Dapper;
-using Odyssey.WebAPI.Models;
+using Microsoft.Data.Sqlite;
 using Odyssey.WebAPI.Models.Review;
-using Odyssey.WebAPI.Services;
 using Odyssey.WebAPI.Services.Database;
 
 namespace Odyssey.WebAPI.Controllers.Results;
@@ -27,7 +26,7 @@ public class LevelTestReviewController : ControllerBase
             return BadRequest(new { success = false, message = "academyCode is required" });
         }
 
-        await using var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+        await using var conn = new SqliteConnection(_db.ConnectionString);
 
         try
         {
@@ -65,7 +64,7 @@ public class LevelTestReviewController : ControllerBase
     [HttpGet("{submissionId:int}/detail")]
     public async Task<IActionResult> GetDetail(int submissionId)
     {
-        await using var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+        await using var conn = new SqliteConnection(_db.ConnectionString);
 
         try
         {
@@ -138,7 +137,7 @@ public class LevelTestReviewController : ControllerBase
         int submissionId,
         [FromBody] LevelTestReviewRequestDto dto)
     {
-        await using var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+        await using var conn = new SqliteConnection(_db.ConnectionString);
 
         try
         {

@@ -1,10 +1,9 @@
 using Microsoft.AspNetCore.Mvc;
 using Dapper;
+using Microsoft.Data.Sqlite;
 using System;
-using Odyssey.WebAPI.Models;
 using Odyssey.WebAPI.Models.Log;
 using Odyssey.WebAPI.Models.Result;
-using Odyssey.WebAPI.Services;
 using Odyssey.WebAPI.Services.Database;
 
 namespace Odyssey.WebAPI.Controllers.Results;
@@ -24,7 +23,7 @@ public class ListeningResultController : ControllerBase
     [HttpPost]
     public async Task<IActionResult> Post([FromBody] ListeningResultDto dto)
     {
-        var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+        var conn = new SqliteConnection(_db.ConnectionString);
 
         try
         {
@@ -42,7 +41,7 @@ public class ListeningResultController : ControllerBase
                 return NotFound(new { success = false, message = $"student_id={dto.StudentId} not found" });
             }
 
-            await using var tx = (Microsoft.Data.Sqlite.SqliteTransaction)await conn.BeginTransactionAsync();
+            await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync();
 
             try
             {
@@ -95,7 +94,7 @@ public class ListeningResultController : ControllerBase
     [HttpGet("{studentId}")]
     public async Task<IActionResult> Get(int studentId)
     {
-        var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+        var conn = new SqliteConnection(_db.ConnectionString);
 
         try
         {
@@ -132,7 +131,7 @@ public class ListeningResultController : ControllerBase
     [HttpGet("/api/listeningresults/{resultId:long}/logs")]
     public async Task<IActionResult> GetLogs(long resultId)
     {
-        await using var conn = new Microsoft.Data.Sqlite.SqliteConnection(_db.ConnectionString);
+        await using var conn = new SqliteConnection(_db.ConnectionString);
 
         const string testSql = @"SELECT student_id      AS StudentId,
        list_id         AS ListId,

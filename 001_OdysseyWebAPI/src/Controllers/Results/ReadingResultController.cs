@@ -25,11 +25,11 @@ namespace Odyssey.WebAPI.Controllers.Results
             await using var conn = new SqliteConnection(_db.ConnectionString);
             await conn.OpenAsync();
 
-            var stu = await conn.QueryFirstOrDefaultAsync<(long Id, string? AcademyCode)>(
+            var student = await conn.QueryFirstOrDefaultAsync<(long Id, string? AcademyCode)>(
                 "SELECT student_id AS Id, academy_code AS AcademyCode FROM DATA_STUDENT_INFO WHERE student_id = @id",
                 new { id = dto.StudentId });
 
-            if (stu.Id == 0)
+            if (student.Id == 0)
                 return NotFound(new { Ok = false, Message = $"student_id={dto.StudentId} not found" });
 
             await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync();
@@ -229,7 +229,7 @@ ORDER BY log_id ASC, chunk_idx ASC";
                     }).ToList());
 
             foreach (var log in logs)
-                log.Chunks = byLog.TryGetValue(log.LogId, out var cs) ? cs : new();
+                log.Chunks = byLog.TryGetValue(log.LogId, out var logChunks) ? logChunks : new();
 
             return Ok(logs);
         }

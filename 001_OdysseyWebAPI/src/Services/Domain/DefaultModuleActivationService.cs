@@ -8,7 +8,7 @@ public static class DefaultModuleActivationService
     /// </summary>
     public static Dictionary<string, int> GetDefaultActivation(int readingLevel)
     {
-        var c = new Dictionary<string, int>
+        var activations = new Dictionary<string, int>
         {
             ["WORD"]     = 0,
             ["GRAMMAR"]  = 0,
@@ -24,41 +24,41 @@ public static class DefaultModuleActivationService
         switch (readingLevel)
         {
             case 0:  // 미취학 (Reading_0)
-                c["WORD"]     = 1;
-                c["SPEAKING"] = 1;
-                c["PHONICS"]  = 1;
+                activations["WORD"]     = 1;
+                activations["SPEAKING"] = 1;
+                activations["PHONICS"]  = 1;
                 break;
 
             case 1:  // 초등저학년 (Reading_1Plus)
-                c["WORD"]    = 1;
-                c["GRAMMAR"] = 1;
-                c["READING"] = 1;
-                c["SPEAKING"]= 1;
+                activations["WORD"]    = 1;
+                activations["GRAMMAR"] = 1;
+                activations["READING"] = 1;
+                activations["SPEAKING"]= 1;
                 break;
 
             case 2:  // 초등고학년 (Reading_2 → Level 2,3,4)
             case 3:
             case 4:
-                c["WORD"]    = 1;
-                c["GRAMMAR"] = 1;
-                c["SYNTAX"]  = 1;
-                c["READING"] = 1;
-                c["WRITING"] = 1;
-                c["SPEAKING"]= 1;
+                activations["WORD"]    = 1;
+                activations["GRAMMAR"] = 1;
+                activations["SYNTAX"]  = 1;
+                activations["READING"] = 1;
+                activations["WRITING"] = 1;
+                activations["SPEAKING"]= 1;
                 break;
 
             // Catches every level above 4 and also any negative level, so out-of-range input gets
             // this set rather than an error.
             default:  // 중등 이상 (Level 5~9)
-                c["WORD"]     = 1;
-                c["GRAMMAR"]  = 1;
-                c["SYNTAX"]   = 1;
-                c["READING"]  = 1;
-                c["READING2"] = 1;
-                c["SPEAKING"] = 1;
+                activations["WORD"]     = 1;
+                activations["GRAMMAR"]  = 1;
+                activations["SYNTAX"]   = 1;
+                activations["READING"]  = 1;
+                activations["READING2"] = 1;
+                activations["SPEAKING"] = 1;
                 break;
         }
 
-        return c;
+        return activations;
     }
 }

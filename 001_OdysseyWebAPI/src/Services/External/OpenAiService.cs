@@ -15,13 +15,13 @@ public class OpenAiService
 {
     private readonly HttpClient _http;
     private readonly IConfiguration _config;
-    private readonly Microsoft.Extensions.Logging.ILogger<OpenAiService> _logger;
+    private readonly ILogger<OpenAiService> _logger;
     private readonly CentralAiClient _central;
 
     public OpenAiService(
         HttpClient http,
         IConfiguration config,
-        Microsoft.Extensions.Logging.ILogger<OpenAiService> logger,
+        ILogger<OpenAiService> logger,
         CentralAiClient central)
     {
         _http = http;
