@@ -1,6 +1,7 @@
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
+using Odyssey.WebAPI.Models.Log;
 using Odyssey.WebAPI.Models.Result;
 using Odyssey.WebAPI.Services.Database;
 
@@ -136,11 +137,11 @@ namespace Odyssey.WebAPI.Controllers.Results
             return Ok(list);
         }
         [HttpGet("/api/grammarresults/{resultId:long}/logs")]
-        public async Task<ActionResult<List<Odyssey.WebAPI.Models.Log.GrammarLogDto>>> GetLogs(long resultId)
+        public async Task<ActionResult<List<GrammarLogDto>>> GetLogs(long resultId)
         {
             await using var conn = new SqliteConnection(_db.ConnectionString);
 
-            var logs = await conn.QueryAsync<Odyssey.WebAPI.Models.Log.GrammarLogDto>(
+            var logs = await conn.QueryAsync<GrammarLogDto>(
                 @"SELECT log_id         AS LogId,
        result_id      AS ResultId,
        student_id     AS StudentId,

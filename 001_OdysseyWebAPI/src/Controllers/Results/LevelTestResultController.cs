@@ -112,7 +112,7 @@ namespace Odyssey.WebAPI.Controllers.Results
         }
 
         [HttpPost("grade-grammar")]
-        public async Task<IActionResult> GradeGrammar([FromBody] Models.Scoring.GradeLevelTestGrammarRequest request)
+        public async Task<IActionResult> GradeGrammar([FromBody] GradeLevelTestGrammarRequest request)
         {
             if (request == null || request.GrammarId <= 0)
             {
@@ -201,7 +201,7 @@ namespace Odyssey.WebAPI.Controllers.Results
         }
 
         [HttpPost("grade-reading")]
-        public async Task<IActionResult> GradeReading([FromBody] Models.Scoring.GradeLevelTestReadingRequest request)
+        public async Task<IActionResult> GradeReading([FromBody] GradeLevelTestReadingRequest request)
         {
             if (request == null || request.ReadingId <= 0)
             {

@@ -1,5 +1,7 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
+using Odyssey.WebAPI.Models.Log;
+using Odyssey.WebAPI.Models.Result;
 
 namespace Odyssey.WebAPI.Services.Database;
 
@@ -793,7 +795,7 @@ public class MiniServerDataDb
     public async Task<long> UpsertWritingResultAsync(
         SqliteConnection conn,
         SqliteTransaction tx,
-        Models.Result.WritingResultDto dto)
+        WritingResultDto dto)
     {
         // On a conflict over (student_id, unit_no), every data column is replaced with the resent
         // values, started_at included. is_sent is forced back to 0 and sent_at to NULL, so a
@@ -869,7 +871,7 @@ public class MiniServerDataDb
         SqliteConnection conn,
         SqliteTransaction tx,
         long resultId,
-        IEnumerable<Models.Log.WritingLogDto> logs)
+        IEnumerable<WritingLogDto> logs)
     {
         // Dapper runs the INSERT once per element of the sequence, and an empty sequence inserts
         // nothing without error. ResultId always comes from the parameter, never from the DTO, so
@@ -903,7 +905,7 @@ public class MiniServerDataDb
         SqliteConnection conn,
         SqliteTransaction tx,
         long resultId,
-        IEnumerable<Models.Log.WritingLogSpeakingDto> logs)
+        IEnumerable<WritingLogSpeakingDto> logs)
     {
         // Same per-row pattern as the writing log. A grading_source outside CACHE, ORIGIN, SYN or
         // GPT in the other log fails its CHECK, while here recognized_text and match_rate may be
@@ -945,7 +947,7 @@ public class MiniServerDataDb
     public async Task<long> UpsertListeningResultAsync(
         SqliteConnection conn,
         SqliteTransaction tx,
-        Models.Result.ListeningResultDto dto)
+        ListeningResultDto dto)
     {
         // Same rule as the writing upsert: on a conflict all step flags, scores, counts and both
         // timestamps are overwritten. is_sent and sent_at reset, so the resent unit is forwarded
@@ -1013,7 +1015,7 @@ public class MiniServerDataDb
         SqliteConnection conn,
         SqliteTransaction tx,
         long resultId,
-        IEnumerable<Models.Log.ListeningTestLogDto> logs)
+        IEnumerable<ListeningTestLogDto> logs)
     {
         // ResultId comes from the parameter, so rows always point at the upserted result. An empty
         // sequence inserts nothing.
@@ -1046,7 +1048,7 @@ public class MiniServerDataDb
         SqliteConnection conn,
         SqliteTransaction tx,
         long resultId,
-        IEnumerable<Models.Log.ListeningDictationLogDto> logs)
+        IEnumerable<ListeningDictationLogDto> logs)
     {
         // Like the other log inserts, this runs once per element, and ResultId overrides anything
         // carried by the DTO.
