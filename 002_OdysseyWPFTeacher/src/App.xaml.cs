@@ -75,7 +75,7 @@ public partial class App : Application
         // LogService from _host; an exception raised earlier is not logged by them.
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+        TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
         // The helper server is started before the data store and the window, so anything those
         // steps need from it is already running.
@@ -91,21 +91,21 @@ public partial class App : Application
         mainWindow.Show();
 
         var nav = _host.Services.GetRequiredService<NavigationService>();
-        var splashVM = _host.Services.GetRequiredService<SplashViewModel>();
-        nav.Navigate(new SplashView { DataContext = splashVM });
+        var splashVm = _host.Services.GetRequiredService<SplashViewModel>();
+        nav.Navigate(new SplashView { DataContext = splashVm });
         // The splash view model is awaited only after its view is displayed, so the splash is on
         // screen while it initializes.
-        await splashVM.InitializeAsync();
+        await splashVm.InitializeAsync();
     }
 
     private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         _host.Services.GetRequiredService<LogService>().Error("UI 스레드 오류", e.Exception);
-        System.Windows.MessageBox.Show(
+        MessageBox.Show(
             "오류가 발생했습니다. 선생님께 문의해 주세요.",
             "Odyssey English",
-            System.Windows.MessageBoxButton.OK,
-            System.Windows.MessageBoxImage.Error);
+            MessageBoxButton.OK,
+            MessageBoxImage.Error);
         // Marking the exception handled keeps the app running after the message box instead of
         // letting WPF shut down.
         e.Handled = true;
@@ -120,7 +120,7 @@ public partial class App : Application
 
     private void OnUnobservedTaskException(
         object? sender,
-        System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
+        UnobservedTaskExceptionEventArgs e)
     {
         _host.Services.GetRequiredService<LogService>().Error("Task 오류", e.Exception);
         // Marking the task exception observed stops it from being escalated when the faulted task

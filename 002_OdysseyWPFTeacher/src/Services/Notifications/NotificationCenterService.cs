@@ -9,7 +9,6 @@ namespace Odyssey.WPF.Teacher.Services.Notifications;
 
 /// <summary>
 /// 통합 알림 센터 서비스 구현
-/// (v3.13 §37.10 / 작업 #23 Phase F. 패널은 NotificationDrawerViewModel로 이전됨)
 ///
 /// - NotificationRealtimeClient(SignalR)를 구독해 수신 즉시 목록에 반영
 /// - REST API로 초기 로딩, 읽음 처리, 삭제
@@ -64,7 +63,6 @@ public class NotificationCenterService
 
     /// <summary>
     /// 현재 알림 목록의 스냅샷(복사본) — lock 하에서 생성해 외부가 안전하게 순회 가능
-    /// (v3.13 §37.11 / 작업 #23 Phase F. 드로어 VM 초기 표시용)
     /// </summary>
     public List<NotificationItem> GetSnapshot()
     {

@@ -25,7 +25,7 @@ namespace Odyssey.WPF.Teacher.ViewModels.Startup
         /// RunContinuationsAsynchronously stops the splash sequence that awaits this task from
         /// running inline inside ActivateAsync when TrySetResult is called.
         /// </summary>
-        private readonly System.Threading.Tasks.TaskCompletionSource _completed =
+        private readonly TaskCompletionSource _completed =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         // ── 바인딩 프로퍼티 ───────────────────────────────────

@@ -9,7 +9,7 @@ using Odyssey.WPF.Common.Services.Network;
 namespace Odyssey.WPF.Teacher.Services.Network.ApiClients;
 
 /// <summary>
-/// Academy Settings API 클라이언트 (v3.10 §37.18 / 작업 #19 Phase G#2)
+/// Academy Settings API 클라이언트
 /// GET/PUT /api/academy/settings — 설정 화면(SettingsView)의 미니서버/운영 섹션 담당
 /// </summary>
 public class AcademyApiClient

@@ -7,7 +7,7 @@ using Odyssey.WPF.Common.Services.Network;
 namespace Odyssey.WPF.Teacher.Services.Network.ApiClients;
 
 /// <summary>
-/// Classes API 클라이언트 (v3.6 §30.7)
+/// Classes API 클라이언트
 /// 반 CRUD + 학생 반 이동 + 순서 변경 + 마지막 수업 요일 조회
 /// </summary>
 public class ClassApiClient
@@ -134,7 +134,7 @@ public class ClassApiClient
     }
 
     /// <summary>
-    /// 반 표시 순서 일괄 갱신 (v3.16 §32.1 / §32.3 — 반관리 화면에서 사용자 지정 순서 저장)
+    /// 반 표시 순서 일괄 갱신 (반관리 화면에서 사용자 지정 순서 저장)
     /// </summary>
     public async Task<ApiResult> ReorderAsync(int[] orderedClassIds)
     {

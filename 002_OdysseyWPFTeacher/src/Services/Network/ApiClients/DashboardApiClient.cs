@@ -6,7 +6,7 @@ using Odyssey.WPF.Common.Services.Network;
 namespace Odyssey.WPF.Teacher.Services.Network.ApiClients;
 
 /// <summary>
-/// 대시보드 API 클라이언트 (v3.9 §37.19 코드리뷰 후속)
+/// 대시보드 API 클라이언트
 ///
 /// - 오늘 실시간 결과 조회 (GET /api/results/today)
 /// - 학습 관리 필요 학생 조회 (GET /api/results/attention)

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json;
 using Odyssey.WPF.Common.Services.Network;
 using Odyssey.WPF.Common.Models.Diagnosis;
 
@@ -54,15 +55,15 @@ namespace Odyssey.WPF.Teacher.Services.Network.ApiClients
         /// <summary>
         /// 학습카드 있는 학생 목록.
         /// </summary>
-        public async Task<System.Collections.Generic.List<Odyssey.WPF.Common.Models.Diagnosis.StudentCardBasic>> GetStudentsWithCardAsync(
+        public async Task<List<StudentCardBasic>> GetStudentsWithCardAsync(
             string academyCode)
         {
             var json = await _api.GetAsync($"/api/diagnosis/students-with-card?academy_code={academyCode}");
             // A JSON "null" body yields an empty list rather than null, but malformed JSON still
             // throws JsonException to the caller.
-            var dtos = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<StudentCardBasicResponseDto>>(json, JsonOpts)
-                       ?? new System.Collections.Generic.List<StudentCardBasicResponseDto>();
-            return dtos.Select(d => new Odyssey.WPF.Common.Models.Diagnosis.StudentCardBasic
+            var dtos = JsonSerializer.Deserialize<List<StudentCardBasicResponseDto>>(json, JsonOpts)
+                       ?? new List<StudentCardBasicResponseDto>();
+            return dtos.Select(d => new StudentCardBasic
             {
                 StudentId   = d.StudentId,
                 StudentCode = d.StudentCode,
@@ -74,14 +75,14 @@ namespace Odyssey.WPF.Teacher.Services.Network.ApiClients
         /// <summary>
         /// 학생 1명의 오늘의 진단 모듈 status.
         /// </summary>
-        public async Task<System.Collections.Generic.List<Odyssey.WPF.Common.Models.Diagnosis.ModuleStatusRow>> GetTodayModulesAsync(int studentId)
+        public async Task<List<ModuleStatusRow>> GetTodayModulesAsync(int studentId)
         {
             var json = await _api.GetAsync($"/api/diagnosis/today-modules/{studentId}");
             // If the server leaves out status, the DTO default "NotStarted" is kept, so a missing
             // field reads as a module not yet begun.
-            var dtos = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<ModuleStatusResponseDto>>(json, JsonOpts)
-                       ?? new System.Collections.Generic.List<ModuleStatusResponseDto>();
-            return dtos.Select(d => new Odyssey.WPF.Common.Models.Diagnosis.ModuleStatusRow
+            var dtos = JsonSerializer.Deserialize<List<ModuleStatusResponseDto>>(json, JsonOpts)
+                       ?? new List<ModuleStatusResponseDto>();
+            return dtos.Select(d => new ModuleStatusRow
             {
                 Module           = d.Module,
                 Status           = d.Status,
@@ -101,7 +102,7 @@ namespace Odyssey.WPF.Teacher.Services.Network.ApiClients
         {
             // Both pending queries share this mapping, so a field added to PendingDiagnosis must
             // be added to the DTO and here together.
-            var dtos = System.Text.Json.JsonSerializer.Deserialize<List<PendingDiagnosisResponseDto>>(json, JsonOpts)
+            var dtos = JsonSerializer.Deserialize<List<PendingDiagnosisResponseDto>>(json, JsonOpts)
                        ?? new List<PendingDiagnosisResponseDto>();
             return dtos.Select(d => new PendingDiagnosis
             {
@@ -126,7 +127,7 @@ namespace Odyssey.WPF.Teacher.Services.Network.ApiClients
         /// Case-insensitive matching lets camelCase or snake-less server names bind to the
         /// PascalCase DTO properties.
         /// </summary>
-        private static readonly System.Text.Json.JsonSerializerOptions JsonOpts =
+        private static readonly JsonSerializerOptions JsonOpts =
             new() { PropertyNameCaseInsensitive = true };
         private class PendingDiagnosisResponseDto
         {

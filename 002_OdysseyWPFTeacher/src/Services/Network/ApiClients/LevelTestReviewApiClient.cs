@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Odyssey.WPF.Common.Models.Result;
 using Odyssey.WPF.Common.Services.App;
 using Odyssey.WPF.Common.Services.Network;
@@ -24,7 +25,7 @@ public class LevelTestReviewApiClient
         // The code is read from the context at call time, so a change of academy applies to the
         // next call without rebuilding the client.
         var json = await _api.GetAsync($"/api/level-test/pending?academyCode={_academyContext.Code}");
-        var dtos = System.Text.Json.JsonSerializer.Deserialize<List<LevelTestPendingItemDto>>(json, JsonOpts)
+        var dtos = JsonSerializer.Deserialize<List<LevelTestPendingItemDto>>(json, JsonOpts)
                    ?? new List<LevelTestPendingItemDto>();
         return dtos.Select(d => new LevelTestPendingItem
         {
@@ -44,7 +45,7 @@ public class LevelTestReviewApiClient
         var json = await _api.GetAsync($"/api/level-test/{submissionId}/detail");
         // A null body falls back to an empty detail with a default header and no logs, so the
         // mapping below never sees a null Header or Logs.
-        var dto  = System.Text.Json.JsonSerializer.Deserialize<LevelTestDetailDto>(json, JsonOpts)
+        var dto  = JsonSerializer.Deserialize<LevelTestDetailDto>(json, JsonOpts)
                    ?? new LevelTestDetailDto();
         return new LevelTestDetail
         {
@@ -107,7 +108,7 @@ public class LevelTestReviewApiClient
             var raw  = await resp.Content.ReadAsStringAsync();
             // An empty body gives only the status code, e.g. "서버 오류 (500)".
             if (string.IsNullOrWhiteSpace(raw)) return $"서버 오류 ({(int)resp.StatusCode})";
-            var dto  = System.Text.Json.JsonSerializer.Deserialize<ErrorDto>(raw, JsonOpts);
+            var dto  = JsonSerializer.Deserialize<ErrorDto>(raw, JsonOpts);
             // A JSON message field wins; otherwise the raw body is appended after the status so
             // plain-text errors still reach the user.
             if (!string.IsNullOrWhiteSpace(dto?.Message)) return dto.Message!;
@@ -119,7 +120,7 @@ public class LevelTestReviewApiClient
         }
     }
 
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOpts =
+    private static readonly JsonSerializerOptions JsonOpts =
         new() { PropertyNameCaseInsensitive = true };
     private class LevelTestPendingItemDto
     {

@@ -20,11 +20,11 @@ public class NotificationApiClient
     {
         // bool.ToString() gives "True" or "False", so it is lowercased to send "true" or "false".
         // String parameters are escaped so characters like '&' or spaces cannot break the query.
-        var url = $"/api/notifications?academyCode={System.Uri.EscapeDataString(academyCode)}&userType={System.Uri.EscapeDataString(userType)}&isRead={isRead.ToString().ToLower()}&limit={limit}";
+        var url = $"/api/notifications?academyCode={Uri.EscapeDataString(academyCode)}&userType={Uri.EscapeDataString(userType)}&isRead={isRead.ToString().ToLower()}&limit={limit}";
         // userCode is sent only when it has visible content; null, empty or whitespace leaves the
         // filter off.
         if (!string.IsNullOrWhiteSpace(userCode))
-            url += $"&userCode={System.Uri.EscapeDataString(userCode)}";
+            url += $"&userCode={Uri.EscapeDataString(userCode)}";
         var json = await _api.GetAsync(url);
         return JsonSerializer.Deserialize<List<Odyssey.WPF.Common.Models.Notification.NotificationItem>>(json, JsonOpts)
                ?? new List<Odyssey.WPF.Common.Models.Notification.NotificationItem>();

@@ -92,7 +92,7 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core
             // 지역 측정
             headerEl.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // 상단 높이 배치
-            headerEl.Arrange(new Rect(0, 0, contentWidth, 50));
+            headerEl.Arrange(new Rect(0, 0, contentWidth, PrintHeaderBuilder.HeaderHeight));
 
             // 레이어 이동
             var headerHost = new ContainerVisual
@@ -111,11 +111,11 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core
             titleEl.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // The title sits directly under the 50-unit header at padding+50, taking 70 units. The
             // body's top padding of 186 in PrintExecutor allows for 50+50+70+16.
-            titleEl.Arrange(new Rect(0, 0, contentWidth, 70));
+            titleEl.Arrange(new Rect(0, 0, contentWidth, PrintHeaderBuilder.TitleAreaHeight));
 
             var titleHost = new ContainerVisual
             {
-                Transform = new TranslateTransform(_pagePadding, _pagePadding + 50)
+                Transform = new TranslateTransform(_pagePadding, _pagePadding + PrintHeaderBuilder.HeaderHeight)
             };
             titleHost.Children.Add(titleEl);
             pageRoot.Children.Add(titleHost);
@@ -145,11 +145,11 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core
                 _inner.IsPageCountValid ? _inner.PageCount : 0);
 
             footerEl.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            footerEl.Arrange(new Rect(0, 0, contentWidth, 50));
+            footerEl.Arrange(new Rect(0, 0, contentWidth, PrintFooterBuilder.FooterHeight));
 
             var footerHost = new ContainerVisual
             {
-                Transform = new TranslateTransform(_pagePadding, _pageSize.Height - _pagePadding - 50)
+                Transform = new TranslateTransform(_pagePadding, _pageSize.Height - _pagePadding - PrintFooterBuilder.FooterHeight)
             };
 
             footerHost.Children.Add(footerEl);
@@ -178,10 +178,10 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core
             double ruleLeft = _pagePadding;                                    // 바깥 왼쪽 여백
             // The rule starts where the body starts: 50+50+70+16=186, the FlowDocument's top
             // padding.
-            double ruleTop = _pagePadding + 50 + 70 + BodyTopGap;            // 제목 아래 본문 시작
+            double ruleTop = _pagePadding + PrintHeaderBuilder.TotalTopHeight + BodyTopGap;            // 제목 아래 본문 시작
             double ruleWidth = _pageSize.Width - (_pagePadding * 2);              // 가용 가로 폭
             // For A4 the rule ends at 1123-50-50-16=1007, matching the 116 bottom padding.
-            double ruleBottom = _pageSize.Height - _pagePadding - 50 - BodyBottomGap; // 꼬릿말 위 본문 끝
+            double ruleBottom = _pageSize.Height - _pagePadding - PrintFooterBuilder.FooterHeight - BodyBottomGap; // 꼬릿말 위 본문 끝
             // The rule is centred in the usable width. With equal columns this is the middle of
             // the column gap: 50+694/2=397.
             double ruleX = ruleLeft + ruleWidth / 2;                            // 컬럼 간격 중앙

@@ -115,24 +115,24 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core
             double contentWidth = A4Width - (PagePadding * 2);
 
             // 다단: 두 컬럼 폭 합이 contentWidth를 넘지 않도록 2분할 (ColumnWidth=0 방지)
-            double cw = columnCount >= 2
+            double columnWidth = columnCount >= 2
                 ? (contentWidth - ColumnGapValue) / 2
                 : contentWidth;
             
             // The top padding of 186 is page margin 50 + header 50 + title 70 + gap 16. The bottom
             // padding of 116 is margin 50 + footer 50 + gap 16. This keeps the body clear of the
             // overlays.
-            double pl = 186;
-            double pr = 116;
+            double paddingTop = PagePadding + PrintHeaderBuilder.TotalTopHeight + BodyTopGap;
+            double paddingBottom = PagePadding + PrintFooterBuilder.FooterHeight + BodyBottomGap;
 
             var doc = new FlowDocument
             {
                 PageWidth         = A4Width,
                 PageHeight        = A4Height,
             
-                PagePadding       = new Thickness(PagePadding, pl, PagePadding, pr),
+                PagePadding       = new Thickness(PagePadding, paddingTop, PagePadding, paddingBottom),
 
-                ColumnWidth       = cw,
+                ColumnWidth       = columnWidth,
                 ColumnGap         = columnCount >= 2 ? ColumnGapValue : 0,
                 IsColumnWidthFlexible = false,
 

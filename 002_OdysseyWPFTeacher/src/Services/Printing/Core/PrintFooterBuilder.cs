@@ -7,11 +7,10 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core;
 
 /// <summary>
 /// 인쇄 페이지 footer 영역 visual 생성기
-/// (v3.16 §31 / 작업 #19 Phase D)
 ///
 /// 입력으로 받은 pageWidth - pagePadding*2 = innerWidth 폭의 div.
 /// 본 단계는 footer 영역만 만들며 header / title / page content 는 다른 Builder 가 담당.
-/// PdfSharp/MigraDoc 의존 금지. (§4.10)
+/// PdfSharp/MigraDoc 의존 금지.
 /// </summary>
 public class PrintFooterBuilder
 {

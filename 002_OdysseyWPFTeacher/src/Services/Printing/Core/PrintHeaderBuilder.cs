@@ -7,11 +7,10 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Core;
 
 /// <summary>
 /// 인쇄 페이지 header / title 영역 visual 생성기
-/// (v3.16 §31 / 작업 #19 Phase D)
 ///
 /// pageWidth / pagePadding 만 입력으로 받음.
-/// (Header 와 PageContent 는 영역 책임 분리 — §4.3)
-/// PdfSharp/MigraDoc 의존 금지. (§4.10)
+/// (Header 와 PageContent 는 영역 책임 분리)
+/// PdfSharp/MigraDoc 의존 금지.
 /// </summary>
 public class PrintHeaderBuilder
 {
@@ -32,7 +31,7 @@ public class PrintHeaderBuilder
         Color.FromRgb(239, 233, 215));
 
     /// <summary>
-    /// header 영역 FrameworkElement 반환 (v3.16 §32.2 footer 와 대칭)
+    /// header 영역 FrameworkElement 반환 (footer 와 대칭)
     /// innerWidth = pageWidth - pagePadding * 2.
     /// </summary>
     public FrameworkElement BuildHeaderPlaceholder(
@@ -99,7 +98,7 @@ public class PrintHeaderBuilder
             Height = TitleAreaHeight
         };
 
-        // 첫 줄 (v3.16 §32.2 사용자 요청 — 제목 그대로 단순 출력)
+        // 첫 줄 (제목 그대로 단순 출력)
         var titleBlock = new TextBlock
         {
             Text = context.HeaderTitle,

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Windows.Threading;
 using Odyssey.WPF.Common.Services.App;
 using Odyssey.WPF.Common.ViewModels.Base;
 using Odyssey.WPF.Common.Models.Diagnosis;
@@ -16,7 +17,7 @@ public class DiagnosisPageViewModel : BaseViewModel
 {
     private readonly DiagnosisApiClient _apiClient;
     private readonly AcademyContext _academyContext;
-    private readonly System.Windows.Threading.DispatcherTimer _refreshTimer;
+    private readonly DispatcherTimer _refreshTimer;
     private bool _isLoading;
     private bool _isActive;
 
@@ -94,7 +95,7 @@ public class DiagnosisPageViewModel : BaseViewModel
 
         // DispatcherTimer ticks on the UI thread, so RefreshAsync can touch StudentCards and bound
         // properties directly.
-        _refreshTimer = new System.Windows.Threading.DispatcherTimer
+        _refreshTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(5),
         };

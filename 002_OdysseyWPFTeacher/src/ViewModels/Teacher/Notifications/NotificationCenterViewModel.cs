@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.Json;
+using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Odyssey.WPF.Common.Models.Notification;
@@ -12,13 +14,13 @@ using Odyssey.WPF.Teacher.Views.Teacher.LevelTest;
 namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Notifications;
 
 /// <summary>
-/// 좌측 패널 하단 알림 센터 VM — Python NotificationBell 의 ViewModel 이식.
+/// 좌측 패널 하단 알림 센터 VM.
 /// </summary>
 public class NotificationCenterViewModel : BaseViewModel
 {
     private readonly NotificationCenterService _service;
-    private readonly Microsoft.Extensions.Logging.ILogger<NotificationCenterViewModel> _logger;
-    // ★ LevelTestReviewDialogViewModel 는 AddTransient 등록 (DI singleton 아님) — root
+    private readonly ILogger<NotificationCenterViewModel> _logger;
+    // LevelTestReviewDialogViewModel 는 AddTransient 등록 (DI singleton 아님) — root
     //   ServiceProvider 를 전송받아 open 시점에 새 인스턴스 획득.
     private readonly IServiceProvider _serviceProvider;
 
@@ -48,7 +50,7 @@ public class NotificationCenterViewModel : BaseViewModel
 
     public NotificationCenterViewModel(
         NotificationCenterService service,
-        Microsoft.Extensions.Logging.ILogger<NotificationCenterViewModel> logger,
+        ILogger<NotificationCenterViewModel> logger,
         IServiceProvider serviceProvider)
     {
         _service = service;
@@ -67,7 +69,7 @@ public class NotificationCenterViewModel : BaseViewModel
                 await _service.MarkAsReadAsync(item.NotificationId);
             }
 
-            // 알림 클릭 → 결과보기 다이얼로그 오픈 (Python parity).
+            // 알림 클릭 → 결과보기 다이얼로그 오픈.
             if (item.Type == "LEVEL_TEST_COMPLETED")
             {
                 OpenLevelTestReviewDialog(item);
@@ -161,10 +163,10 @@ public class NotificationCenterViewModel : BaseViewModel
 
     private static void InvokeOnUi(Action action)
     {
-        // ★ Application.Current 는 데스크톱 앱(EXE)에만 존재. VM 단위 테스트 등 비-WPF 호스트에서는
+        // Application.Current 는 데스크톱 앱(EXE)에만 존재. VM 단위 테스트 등 비-WPF 호스트에서는
         //   null 이므로 null-cond + else-direct-invoke 로 가드.
         //   시각 갱신은 원래 UI 스레드에서 호출되므로 직접 실행 안전.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         // Runs inline when there is no application or when already on the UI thread; otherwise it
         // blocks until the UI thread has run it.
         if (dispatcher == null || dispatcher.CheckAccess())
@@ -179,7 +181,6 @@ public class NotificationCenterViewModel : BaseViewModel
 
     /// <summary>
     /// 레벨테스트 완료 알림 클릭 → 결과보기 다이얼로그 오픈.
-    /// Python NotificationBell._on_click → ReviewDialog(payload.submissionId).exec() parity.
     /// </summary>
     private void OpenLevelTestReviewDialog(NotificationItem item)
     {
@@ -194,7 +195,7 @@ public class NotificationCenterViewModel : BaseViewModel
                     item.NotificationId);
                 return;
             }
-            using var doc = System.Text.Json.JsonDocument.Parse(item.Payload);
+            using var doc = JsonDocument.Parse(item.Payload);
             if (!doc.RootElement.TryGetProperty("submissionId", out var idEl))
             {
                 _logger.LogWarning(
@@ -215,16 +216,16 @@ public class NotificationCenterViewModel : BaseViewModel
         }
 
         // 2) ReviewDialog VM → Initialize
-        // ★ LevelTestReviewDialogViewModel 는 AddTransient — root ServiceProvider 에서 새 instance 획득.
+        // LevelTestReviewDialogViewModel 는 AddTransient — root ServiceProvider 에서 새 instance 획득.
         var vm = _serviceProvider.GetRequiredService<LevelTestReviewDialogViewModel>();
         // A new VM is resolved for each click, so state from one review never carries into the
         // next.
         vm.Initialize(submissionId, item.NotificationId);
 
-        // 3) Modal 다이얼로그 오픈 — Python parity.
+        // 3) Modal 다이얼로그 오픈.
         var dlg = new LevelTestReviewDialogWindow(vm)
         {
-            Owner = System.Windows.Application.Current.MainWindow
+            Owner = Application.Current.MainWindow
         };
         // ShowDialog blocks until the dialog closes, so IsExpanded is only cleared afterward.
         dlg.ShowDialog();

@@ -145,7 +145,7 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Results.Builders
             {
                 int capacity = pageIndex == 0 ? MaxRowsPerFirstPage : MaxRowsPerNextPage;
                 // The last page takes only the remainder, so no table is ever built empty.
-                int thisPageCount = System.Math.Min(capacity, wrongWords.Count - processed);
+                int thisPageCount = Math.Min(capacity, wrongWords.Count - processed);
 
                 // 테이블 내부 수직 패딩 11
                 var table = BuildWordWriteTableForRange(wrongWords, processed, thisPageCount, 11);
@@ -226,7 +226,7 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Results.Builders
             // right half shows items 11 to 20 on the same rows, then 21 to 30 beside 31 to 40, and
             // so on. For example, with 13 words, rows 1 to 3 are full and rows 4 to 10 have empty
             // right halves.
-            int rows = wrongWords.Count / 20 * 10 + System.Math.Min(wrongWords.Count % 20, 10);
+            int rows = wrongWords.Count / 20 * 10 + Math.Min(wrongWords.Count % 20, 10);
 
             for (int i = 0; i < rows; i++)
             {

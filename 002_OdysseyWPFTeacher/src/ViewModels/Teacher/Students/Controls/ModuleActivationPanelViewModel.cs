@@ -7,7 +7,6 @@ namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Students.Controls;
 
 /// <summary>
 /// 학생 모듈 활성화 패널 VM.
-/// 표시명/모듈명 매핑은 Python CreateStudentDialog._MODULE_DEFINITIONS 와 동일 유지.
 /// 9개 모듈: 리딩 / 단어 / 문법 / 구문 / 리딩2 / 듣기 / 말하기 / 영작 / 파닉스
 /// </summary>
 public class ModuleActivationPanelViewModel : BaseViewModel
@@ -70,8 +69,8 @@ public class ModuleActivationPanelViewModel : BaseViewModel
             }
             else
             {
-                // ★ REV.2026.06.13: A ON 시 H 자동 ON — A 와 H 는 페어 디자인 (대소문자 표기, AH = A + H)
-                //                    기존값 보존 안 함. AH 뱃지 표시 = 정상.
+                // A ON 시 H 자동 ON — A 와 H 는 페어 디자인 (대소문자 표기, AH = A + H)
+                // 기존값 보존 안 함. AH 뱃지 표시 = 정상.
                 row.IsHomework = true;
             }
             ModuleChanged?.Invoke(row);
@@ -142,7 +141,7 @@ public class ModuleActivationPanelViewModel : BaseViewModel
 
     /// <summary>
     /// 리딩 레벨 변경 시 연결 모듈 기본값 적용.
-    /// DefaultModuleActivationService.GetDefaultActivation() 사용 (Python default_module_activation 동일).
+    /// DefaultModuleActivationService.GetDefaultActivation() 사용.
     /// 신규 학생 등록 전용 — 모든 모듈 레벨을 리딩 레벨로 설정.
     /// </summary>
     public void ApplyReadingLevel(int readingLevel)
@@ -157,14 +156,13 @@ public class ModuleActivationPanelViewModel : BaseViewModel
             // Every row gets the reading level, including inactive ones, so a later A click starts
             // from that level.
             row.Level = readingLevel;
-            row.IsHomework = row.IsActive;  // ★ AH 뱃지 — 기본값 모듈은 과제도 ON
+            row.IsHomework = row.IsActive;  // AH 뱃지 — 기본값 모듈은 과제도 ON
             row.Pace = 1;
         }
     }
 
     /// <summary>
     /// 학생 수정 모드: DB에서 로드된 모듈별 {level, isActive} 딕셔너리를 패널에 복원.
-    /// Python _load_module_values() 동일.
     /// </summary>
     public void LoadFromUserLocs(IReadOnlyDictionary<string, (int Level, bool IsActive)> locs)
     {
@@ -174,7 +172,7 @@ public class ModuleActivationPanelViewModel : BaseViewModel
             {
                 row.Level     = loc.Level;
                 row.IsActive  = loc.IsActive;
-                row.IsHomework = loc.IsActive;  // ★ AH 뱃지 — 활성 모듈은 A+H 상태
+                row.IsHomework = loc.IsActive;  // AH 뱃지 — 활성 모듈은 A+H 상태
                 // This overload carries no pace or homework, so pace resets to P1 and H mirrors A,
                 // giving only AH or X.
                 row.Pace      = 1;  // P1(일반) 기본값
@@ -190,7 +188,7 @@ public class ModuleActivationPanelViewModel : BaseViewModel
         }
     }
 
-    /// <summary>Phase C: is_homework / pace 3-state 비트 포함.</summary>
+    /// <summary>is_homework / pace 3-state 비트 포함.</summary>
     public void LoadFromUserLocsFull(IReadOnlyDictionary<string, (int Level, bool IsActive, bool IsHomework, int Pace)> locs)
     {
         foreach (var row in Modules)
@@ -215,7 +213,6 @@ public class ModuleActivationPanelViewModel : BaseViewModel
 
     /// <summary>
     /// 현재 패널 상태를 딕셔너리 스냅샷으로 반환.
-    /// Python student_dialog._build_datas() 모듈 루프와 동일.
     /// </summary>
     public (Dictionary<string, int> Levels, Dictionary<string, int> IsActiveMap) Snapshot()
     {
@@ -231,7 +228,7 @@ public class ModuleActivationPanelViewModel : BaseViewModel
         return (levels, isActiveMap);
     }
 
-    /// <summary>Phase C: 4종 dict 일괄 반환 (module_levels / module_active / module_homework / module_pace).</summary>
+    /// <summary>4종 dict 일괄 반환 (module_levels / module_active / module_homework / module_pace).</summary>
     public (
         Dictionary<string, int> Levels,
         Dictionary<string, int> IsActive,

@@ -3,9 +3,8 @@ using Odyssey.WPF.Common.ViewModels.Base;
 namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Students.Controls;
 
 /// <summary>
-/// 모듈 활성화 패널의 단일 행 — Python ModuleRow dataclass 기반.
+/// 모듈 활성화 패널의 단일 행.
 /// ModuleName은 DB module_name 키와 동일한 문자열.
-/// DisplayName은 Python _MODULE_DEFINITIONS의 표시명과 동일.
 /// </summary>
 public class ModuleActivationRow : BaseViewModel
 {
@@ -24,7 +23,7 @@ public class ModuleActivationRow : BaseViewModel
             // HomeworkLabel and IsLevelEditable are computed, so both setters must announce them
             // or the badge and level lock go stale.
             OnPropertyChanged(nameof(HomeworkLabel));  // A/AH/H/X 표시 갱신
-            OnPropertyChanged(nameof(IsLevelEditable));  // ★ REV.2026.06.13: A/H 변경 시 IsLevelEditable 갱신
+            OnPropertyChanged(nameof(IsLevelEditable));  // A/H 변경 시 IsLevelEditable 갱신
         }
     }
 
@@ -43,7 +42,7 @@ public class ModuleActivationRow : BaseViewModel
         {
             SetProperty(ref _isHomework, value);
             OnPropertyChanged(nameof(HomeworkLabel));  // A/AH/H/X 표시 갱신
-            OnPropertyChanged(nameof(IsLevelEditable));  // ★ REV.2026.06.13: A/H 변경 시 IsLevelEditable 갱신
+            OnPropertyChanged(nameof(IsLevelEditable));  // A/H 변경 시 IsLevelEditable 갱신
         }
     }
 
@@ -64,7 +63,7 @@ public class ModuleActivationRow : BaseViewModel
     /// Starts at 1 so a new row shows P1 before any load.
     /// </summary>
     private int _pace = 1;
-    /// <summary>P1/P2 — Phase C 3-state 2번째 축</summary>
+    /// <summary>P1/P2 — 3-state 2번째 축</summary>
     public int Pace
     {
         get => _pace;

@@ -4,7 +4,7 @@ using Odyssey.WPF.Common.ViewModels.Base;
 namespace Odyssey.WPF.Teacher.ViewModels.Teacher.Students.Controls;
 
 /// <summary>
-/// 학생 리스트 행 — CheckBox 선택 + 원본 데이터 참조(1PC 원칙 #1).
+/// 학생 리스트 행 — CheckBox 선택 + 원본 데이터 참조.
 /// </summary>
 public class StudentRow : BaseViewModel
 {
@@ -26,13 +26,12 @@ public class StudentRow : BaseViewModel
     public string StudentCode => Info.StudentCode;
 
     /// <summary>
-    /// 반 배정 대상 목록 표시용 — "이름(코드)". StudentInfo.DisplayName 래핑 (StudentManagementStandalone 의
-    /// StudentAssignItem.DisplayName 과 동일 패턴 → 강사앱 StudentManagement 도 동기화).
+    /// 반 배정 대상 목록 표시용 — "이름(코드)". StudentInfo.DisplayName 래핑.
     /// </summary>
     public string DisplayName => Info.Name + "(" + Info.StudentCode + ")";
 
     /// <summary>
-    /// ★ 퇴원(DELETED_*) 학생의 원래 코드 (StudentManagementStandalone.StudentAssignItem.OriginalStudentCode 동일 이관).
+    /// 퇴원(DELETED_*) 학생의 원래 코드.
     /// "DELETED_260519001" → "260519001". 밑줄이 여러 개인 합성 코드도 있어 lastIndexOf('_') 뒤를 사용.
     /// </summary>
     public string OriginalStudentCode
@@ -41,7 +40,7 @@ public class StudentRow : BaseViewModel
         {
             var code = Info.StudentCode;
 
-            // ★ DELETED_ + 원코드 (예: DELETED_260527003)
+            // DELETED_ + 원코드 (예: DELETED_260527003)
             if (code.StartsWith("DELETED_"))
             {
                 // Using the last underscore means a code like DELETED_A_260519001 yields
@@ -63,12 +62,12 @@ public class StudentRow : BaseViewModel
     }
 
     /// <summary>
-    /// ★ 퇴원(DELETED_*) 학생 표시용 "이름(원코드)" — ArchivedStudentsWindow 의 code 표시를 원코드로 교체하기 위해 추가(StudentManagementStandalone.StudentAssignItem.DeletedDisplayName 이관).
+    /// 퇴원(DELETED_*) 학생 표시용 "이름(원코드)".
     /// </summary>
     public string DeletedDisplayName => Info.Name + "(" + OriginalStudentCode + ")";
 
     /// <summary>
-    /// 반배정 ComboBox 에서 현재 학생의 class_id 를 바인딩(학생앱 StudentAssignItem.ClassId 이관).
+    /// 반배정 ComboBox 에서 현재 학생의 class_id 를 바인딩.
     /// set 시 원본 Info 동기화 + UI 갱신.
     /// </summary>
     public int ClassId
