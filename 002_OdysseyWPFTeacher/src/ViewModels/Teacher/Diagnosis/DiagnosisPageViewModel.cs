@@ -306,12 +306,12 @@ public class StudentDiagnosisCardViewModel : BaseViewModel
     /// <summary>사진 상태 refresh (파일 변경 감지)</summary>
     public void RefreshPhoto()
     {
-        var newHas = File.Exists(PhotoFullPath);
+        var hasPhoto = File.Exists(PhotoFullPath);
         // Raises change notices only when the file appears or disappears; a replaced image at the
         // same path is not signalled.
-        if (newHas != _hasPhoto)
+        if (hasPhoto != _hasPhoto)
         {
-            HasPhoto = newHas;
+            HasPhoto = hasPhoto;
             // The path itself is unchanged, but the notice makes bound images reload.
             OnPropertyChanged(nameof(PhotoFullPath));
         }

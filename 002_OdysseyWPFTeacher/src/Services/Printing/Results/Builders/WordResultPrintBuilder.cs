@@ -299,11 +299,11 @@ namespace Odyssey.WPF.Teacher.Services.Printing.Results.Builders
         /// </summary>
         private TableCell BuildWordCell(string text, bool isEnglish, double vPad = 10, double? fontSize = null)
         {
-            double fsVal = fontSize ?? (isEnglish ? EnglishFontSize : KoreanFontSize);
+            double resolvedFontSize = fontSize ?? (isEnglish ? EnglishFontSize : KoreanFontSize);
 
             var para = new Paragraph(new Run(text)
             {
-                FontSize     = fsVal,
+                FontSize     = resolvedFontSize,
                 FontWeight   = isEnglish ? FontWeights.Bold : FontWeights.Normal
             })
             {
